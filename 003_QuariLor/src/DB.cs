@@ -185,6 +185,9 @@ namespace QuariLor
         /// </summary>
         public static void PlaceDefaultDBFilePermissions(string dbPath)
         {
+            // File ACLs exist only on Windows; elsewhere the file keeps the permissions it was created with.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) return;
+
             FileSecurity accessControl = new FileSecurity();
 
             // Protect is true, so parent permissions no longer flow in. Only the rules added below
@@ -1372,30 +1375,9 @@ namespace QuariLor
             // A missing LogToAppLog setting converts to false.
             ToAppLog = System.Convert.ToBoolean(SysSettings["LogToAppLog"]);
 
-            if (Severity != LoggingSeverity.debug)
-            {
-                try
-                {
-                    var SQL = "INSERT INTO agent_log (time, severity, message) VALUES ('" + DateTime.Now.ToString(usDate) + "','debug','" + PrepForSql(Message) + "')";
-                    DB.ExecuteNonQuery(SQL, ref Stat);
-                }
-                catch
-                {
-                    ToAppLog = true;
-                }
-                finally
-                {
-                    if (Stat != "")
-                    {
-                        ToAppLog = true;
-                        MimeDex.LogToAppLog("[0299] - Unable to write to application database: " + Stat, LoggingSeverity.error);
-                    }
-                }
-            }
-
             // If the user set the message cache to 0, don't bother storing logs
             object CacheObject = SysSettings["MessageCacheSize"];
-            // "0 (do not keep)" returns here, which skips the second insert and the application
+            // "0 (do not keep)" returns here, which skips the insert and the application
             // event log fallback below.
             if (CacheObject != null && CacheObject.ToString() == "0 (do not keep)")
             {

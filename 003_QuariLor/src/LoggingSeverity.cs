@@ -8,6 +8,7 @@ namespace QuariLor
 {
     public enum LoggingSeverity
     {
-        warning, information, debug, error
+        warning, information, debug, error,
+        Warning = warning, Information = information, Informational = information, Info = information, Notice = debug, Debug = debug, Error = error, Critical = error
     }
 }

@@ -1,0 +1,218 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data.SqlServerCe;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using QuariLor;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// The library on its database. Every test of the run shares the one database file that the
+    /// first use of DB creates in the working folder, as the programs do.
+    /// </summary>
+    public class QuariLorTests
+    {
+        internal static int Count(string sql)
+        {
+            SqlCeResultSet results = null;
+            string stat = "";
+            DB.ExecuteQuery(ref results, sql, ref stat);
+            Assert.Equal("", stat);
+            results.ReadFirst();
+            return results.GetInt32(0);
+        }
+
+        static int LogRows(string message, string severity)
+        {
+            return Count("SELECT COUNT(*) FROM agent_log WHERE message='" + DB.PrepForSql(message) + "' AND severity='" + severity + "'");
+        }
+
+        /// <summary>Runs a static method as a second start of the program: a new application domain
+        /// in the same working folder, where DB's static constructor runs again.</summary>
+        internal static object InNewRun(CrossAppDomainDelegate job, params object[] input)
+        {
+            AppDomain run = AppDomain.CreateDomain("second run", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                run.SetData("input", input);
+                run.DoCallBack(job);
+                return run.GetData("output");
+            }
+            finally
+            {
+                AppDomain.Unload(run);
+            }
+        }
+
+        static object[] Input { get { return (object[])AppDomain.CurrentDomain.GetData("input"); } }
+
+        static void Output(object value) { AppDomain.CurrentDomain.SetData("output", value); }
+
+        static void ReadUniqueName() { Output(DB.GetSetting("UniqueName") + "|" + DB.GetSetting("LocalLoginIP")); }
+
+        static void DecryptSaved() { Output(DorriMex.Decrypt3DES((string)Input[0], (string)Input[1])); }
+
+        [Fact]
+        public void FirstRunCreatesEveryTableAndDefaultSettingAndASecondRunOpensThem()
+        {
+            Assert.Equal("2.5.0", DB.GetSetting("DBSchemaRevision"));
+            Assert.True(File.Exists("UserAgent.s3"));
+            foreach (string table in new[] { "user_ip_mappings", "zenderia_dcs", "pending_zenderia_dcs", "last_reported_data",
+                "pending_excluded_users", "excluded_users", "pending_excluded_addresses", "excluded_addresses", "event_records",
+                "agent_log", "active_directory_servers", "pending_active_directory_servers", "settings" })
+            {
+                Count("SELECT COUNT(*) FROM " + table);
+            }
+            Assert.Equal(17, Count("SELECT COUNT(*) FROM settings"));
+            Hashtable settings = DB.GetSystemSettingsCache();
+            Assert.Equal("1 hour", settings["MaxADPollLength"]);
+            Assert.Equal("30 minutes", settings["WorkstationPollingInterval"]);
+            Assert.False(settings.ContainsKey("StaleData"));
+            Assert.StartsWith("UserAgent on ", (string)settings["UniqueName"]);
+
+            DB.SaveSetting("LocalLoginIP", "10.9.9.9");
+            Assert.Equal(settings["UniqueName"] + "|10.9.9.9", InNewRun(ReadUniqueName));
+            DB.SaveSetting("LocalLoginIP", "");
+        }
+
+        [Fact]
+        public void SettingsAreSavedAndReadBackAndUnknownOnesAreNotStored()
+        {
+            DB.SaveSetting("ADServerPollingInterval", "5 seconds");
+            Assert.Equal("5 seconds", DB.GetSetting("ADServerPollingInterval"));
+            Assert.Equal("5 seconds", DB.GetSystemSettingsCache()["ADServerPollingInterval"]);
+            DB.SaveSetting("ADServerPollingInterval", "1 minute");
+
+            DB.SaveSetting("NoSuchSetting", "x");
+            Assert.Equal("", DB.GetSetting("NoSuchSetting"));
+        }
+
+        [Fact]
+        public void EachMessageIsLoggedOnceWithItsSeverityAndDebugMessagesByLevel()
+        {
+            string stamp = Guid.NewGuid().ToString("N");
+            DB.Logging(LoggingSeverity.Error, "error " + stamp);
+            DB.Logging(LoggingSeverity.Critical, "critical " + stamp);
+            DB.Logging(LoggingSeverity.Warning, "warning " + stamp);
+            DB.Logging("information " + stamp);
+            Assert.Equal(1, LogRows("error " + stamp, "error"));
+            Assert.Equal(1, LogRows("critical " + stamp, "error"));
+            Assert.Equal(1, LogRows("warning " + stamp, "warning"));
+            Assert.Equal(1, LogRows("information " + stamp, "information"));
+            Assert.Equal(4, Count("SELECT COUNT(*) FROM agent_log WHERE message LIKE '%" + stamp + "'"));
+
+            // DebugLogLevel is 1: level 2 is dropped, level 1 is kept as 'debug'.
+            DB.Logging(LoggingSeverity.Notice, "level two " + stamp, 2);
+            DB.Logging(LoggingSeverity.Notice, "level one " + stamp, 1);
+            Assert.Equal(0, Count("SELECT COUNT(*) FROM agent_log WHERE message='level two " + stamp + "'"));
+            Assert.Equal(1, LogRows("level one " + stamp, "debug"));
+
+            DB.Logging(LoggingSeverity.Error, "   ");
+            string longMessage = new string('x', 300) + stamp;
+            DB.Logging(LoggingSeverity.Warning, longMessage);
+            Assert.Equal(1, LogRows(longMessage.Substring(0, 250) + " ...", "warning"));
+        }
+
+        [Fact]
+        public void NoMessageIsKeptWhenTheMessageCacheIsZero()
+        {
+            string stamp = Guid.NewGuid().ToString("N");
+            DB.SaveSetting("MessageCacheSize", "0 (do not keep)");
+            try
+            {
+                DB.Logging(LoggingSeverity.Error, "not kept " + stamp);
+            }
+            finally
+            {
+                DB.SaveSetting("MessageCacheSize", "all (never delete)");
+            }
+            Assert.Equal(0, Count("SELECT COUNT(*) FROM agent_log WHERE message LIKE '%" + stamp + "'"));
+        }
+
+        [Fact]
+        public void PasswordsDecryptAfterARestartAndAWrongIVGivesEmpty()
+        {
+            string iv;
+            string cipher = DorriMex.Encrypt3DES("Pa55word!", out iv);
+            Assert.NotEqual("", cipher);
+            Assert.NotEqual("Pa55word!", cipher);
+            Assert.Equal("Pa55word!", InNewRun(DecryptSaved, cipher, iv));
+            Assert.Equal("", DorriMex.Decrypt3DES(cipher, Convert.ToBase64String(new byte[4])));
+            Assert.Equal("", DorriMex.Decrypt3DES("not base64!", iv));
+        }
+
+        [Fact]
+        public void LegacyPasswordsDecryptWithTheLegacyKey()
+        {
+            using (var des = new TripleDESCryptoServiceProvider())
+            {
+                des.Key = Encoding.ASCII.GetBytes("LEGACY_KEY_PLACEHOLDER__");
+                des.IV = Encoding.ASCII.GetBytes("LEGACYIV");
+                byte[] plain = Encoding.Unicode.GetBytes("old secret");
+                string cipher = Convert.ToBase64String(des.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length));
+                Assert.Equal("old secret", DorriMex.LegacyDecrypt3DES(cipher));
+            }
+        }
+
+        [Fact]
+        public void EventRecordsAreOrderedAndPrunedByTimeNotByText()
+        {
+            string server = "prune-" + Guid.NewGuid().ToString("N");
+            DateTime now = DateTime.Now;
+            DB.PersistEventRecords(server, new List<SFEventRecord>
+            {
+                new SFEventRecord(now.AddHours(-1), "late", "10.0.0.1", "", "interactive"),
+                new SFEventRecord(now.AddHours(-9), "old", "10.0.0.2", "", "interactive"),
+                new SFEventRecord(now.AddHours(-7), "early", "10.0.0.3", "", "interactive"),
+                new SFEventRecord(now.AddHours(-3), "middle", "10.0.0.4", "", "network"),
+            });
+            DB.PruneEventRecordLog();
+            List<SFEventRecord> kept = DB.GetEventRecords(server, now.AddDays(-2), now);
+            Assert.Equal(new[] { "early", "middle", "late" }, kept.ConvertAll(r => r.Account).ToArray());
+            Assert.Equal(now.AddHours(-3).ToString(), kept[1].ReportTime.ToString());
+            Assert.Equal("network", kept[1].TypeToReport);
+            Assert.Equal(now.AddHours(-1).ToString(), DB.GetMostRecentEventTime(server).ToString());
+        }
+
+        [Fact]
+        public void ReportingStateOnlyMovesForwardAndTheIntervalIsClampedToTheMaxPollLength()
+        {
+            string server = "state-" + Guid.NewGuid().ToString("N");
+            DateTime now = DateTime.Now;
+            DB.UpdateReportingState(server, "dc", now.AddHours(-3));
+            DateTime start = DB.GetBeginningOfReportInterval(server, "dc");
+            Assert.InRange(start, now.AddHours(-1).AddSeconds(-5), now.AddHours(-1).AddSeconds(5));
+
+            DB.UpdateReportingState(server, "dc", now.AddMinutes(-10));
+            DB.UpdateReportingState(server, "dc", now.AddMinutes(-30));
+            Assert.Equal(now.AddMinutes(-10).ToString(), DB.GetBeginningOfReportInterval(server, "dc").ToString());
+        }
+
+        [Fact]
+        public void AddressesAndMappingsAreSerializedAsTheDCsExpect()
+        {
+            Assert.Equal("FE80:0000:0000:0000:0000:0000:0000:0001", MimeDex.INET6_Expand("fe80::1%4", true));
+            Assert.Equal("20010DB8000000000000000000000002", MimeDex.INET6_Expand("2001:db8::2"));
+            Assert.Equal("", MimeDex.INET6_Expand("10.0.0.1"));
+            Assert.Equal(167772165u, MimeDex.INET_ATON("10.0.0.5"));
+            Assert.Equal(0u, MimeDex.INET_ATON("::1"));
+            Assert.Equal("a:1:{s:1:\"a\";i:5;}", MimeDex.PHPSerialize(new Hashtable { { "a", 5 } }));
+            Assert.Equal("", MimeDex.PHPSerialize(new Hashtable()));
+            Assert.True(MimeDex.ValidServerName("dc-1.corp.local"));
+            Assert.True(MimeDex.ValidServerName("fe80::1"));
+            Assert.False(MimeDex.ValidServerName("bad name"));
+            Assert.False(MimeDex.ValidIPAddress("1234"));
+            DateTime time = new DateTime(2026, 12, 14, 9, 30, 15, DateTimeKind.Utc);
+            Assert.Equal(1797240615L, MimeDex.DateTimeToUnixTime(time));
+            Assert.Equal(time, MimeDex.UnixTimeToDateTime(1797240615L));
+            Assert.Equal(new DateTime(2026, 12, 14, 9, 30, 15), MimeDex.WMITimeToDateTime(MimeDex.DateTimeToWMITime(new DateTime(2026, 12, 14, 9, 30, 15))));
+            Assert.Equal(new DateTime(1000), MimeDex.WMITimeToDateTime("not a time"));
+        }
+    }
+}
