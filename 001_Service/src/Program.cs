@@ -298,7 +298,7 @@ namespace Service
                     // Only index 2 changes afterwards.
                     string[] OldMapValue = (string[])UserAddressMappingTable[NewAddress];
 
-                    if (OldMapValue[0] == NewUserName)
+                    if (OldMapValue[0] == NewFullUserName)
                     {
                         // Times are stored as culture-formatted strings, and DateTime.ToString
                         // drops fractions of a second. The comparison below therefore works on
@@ -705,7 +705,8 @@ namespace Service
 
             Hashtable ExistingEntries = null;
 
-            string CurrentWorkingDirectory = Assembly.GetExecutingAssembly().GetName().CodeBase.Replace("file:///", "");
+            // CodeBase is "file:///C:/dir/A.exe" on Windows and "file:///dir/A.exe" elsewhere, where the path keeps its leading "/".
+            string CurrentWorkingDirectory = Assembly.GetExecutingAssembly().GetName().CodeBase.Replace("file:///", Path.DirectorySeparatorChar == '/' ? "/" : "");
             CurrentWorkingDirectory = CurrentWorkingDirectory.Substring(0, CurrentWorkingDirectory.LastIndexOf("/") + 1);
 
             string FileName = CurrentWorkingDirectory + "tracked_" + which + ".csv";

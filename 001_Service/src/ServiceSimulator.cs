@@ -407,7 +407,7 @@ namespace Service
                     }
 
                     CurrentIPMap.UpdateFromEventRecords(RecordsGenerated, ExpectedDomain);
-                    EventRecordHandler.Persist(DomainAuthPassword, RecordsGenerated);
+                    EventRecordHandler.Persist(UniqueName, RecordsGenerated);
                     DCReporter.ReportToAllDCs(UniqueName, ExpectedDomain, RecordsGenerated, SysSettings["UniqueName"].ToString());
                 }
             }
@@ -760,7 +760,7 @@ namespace Service
                         {
                             continue;
                         }
-                        MySql.Data.MySqlClient.MySqlConnection conn = new MySql.Data.MySqlClient.MySqlConnection("server=" + DCHost + ";database=Zenderia;uid=etel_msg;password=" + DCPassword + ";Encrypt=true");
+                        MySql.Data.MySqlClient.MySqlConnection conn = new MySql.Data.MySqlClient.MySqlConnection("server=" + DCHost + ";database=Zenderia;uid=etel_msg;password=" + DCPassword + ";SslMode=Preferred");
                         conn.Open();
                         MySql.Data.MySqlClient.MySqlCommand Command = new MySql.Data.MySqlClient.MySqlCommand();
                         Command.Connection = conn;

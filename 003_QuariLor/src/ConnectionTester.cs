@@ -82,7 +82,7 @@ namespace QuariLor
 
             short ret = 0;
 
-            string cstr = "server=" + DCName + ";database=Zenderia;uid=agent_reader;password=" + Password + ";Encrypt=true";
+            string cstr = "server=" + DCName + ";database=Zenderia;uid=agent_reader;password=" + Password + ";SslMode=Preferred";
             MySqlConnection cnn = new MySqlConnection(cstr);
             try
             {
