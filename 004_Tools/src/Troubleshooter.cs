@@ -185,6 +185,7 @@ namespace Tools
             AllADServers = new Dictionary<string, ADServerInfo>();
             ADServerList.Items.Clear();
             Hashtable adservers = DB.GetAllADServers();
+            if (adservers == null) return;
 
             foreach (Hashtable ADs in adservers.Values) {
                 ADServerList.Items.Add(ADs["host"]);
@@ -637,6 +638,7 @@ namespace Tools
                     Session = new EventLogSession(ServerName, domain, username, ServerPassword, SessionAuthentication.Default)
                 });
                 logListen.EventRecordWritten += (sender2, e2) => DummyCallback(sender2, e2, ServerName);
+                logListen.Enabled = true;
 
                 ADServerConnectInfo.Text += "\r\nListener Successfully Attached. ";
 
@@ -716,7 +718,7 @@ namespace Tools
             }
             
             string cnnstr = "server=" + host + ";database=Zenderia;uid=etel_msg;password=" +
-                            password + ";Encrypt=true";
+                            password + ";SslMode=Preferred";
 
             MySqlConnection mysqlDB = null;
             MySqlCommand mysqlDBCommand = null;

@@ -43,7 +43,7 @@ schema() {  # SQL run as root at every start (idempotent)
   echo "DELETE FROM mysql.global_priv WHERE user=''; FLUSH PRIVILEGES;
     CREATE DATABASE IF NOT EXISTS Zenderia; USE Zenderia; $t"
   for u in "agent_reader <DEFAULT_DB_PASSWORD> SELECT" "agent_msg <DB_PASSWORD> INSERT,SELECT" \
-           "etel_msg DEFAULT_PASSWORD_PLACEHOLDER INSERT"; do
+           "etel_msg DEFAULT_PASSWORD_PLACEHOLDER INSERT,SELECT"; do
     set -- $u
     echo "CREATE OR REPLACE USER '$1'@'%' IDENTIFIED VIA mysql_native_password USING PASSWORD($(sq "$2"))
       OR mysql_native_password USING PASSWORD($(sq "$PW")); GRANT $3 ON Zenderia.* TO '$1'@'%';"
