@@ -167,7 +167,7 @@ namespace Security.Tests
             DateTime now = DateTime.Now;
             DB.PersistEventRecords(server, new List<SFEventRecord>
             {
-                new SFEventRecord(now.AddHours(-1), "late", "10.0.0.1", "", "interactive"),
+                new SFEventRecord(now.AddMinutes(-30), "late", "10.0.0.1", "", "interactive"),
                 new SFEventRecord(now.AddHours(-9), "old", "10.0.0.2", "", "interactive"),
                 new SFEventRecord(now.AddHours(-7), "early", "10.0.0.3", "", "interactive"),
                 new SFEventRecord(now.AddHours(-3), "middle", "10.0.0.4", "", "network"),
@@ -177,7 +177,7 @@ namespace Security.Tests
             Assert.Equal(new[] { "early", "middle", "late" }, kept.ConvertAll(r => r.Account).ToArray());
             Assert.Equal(now.AddHours(-3).ToString(), kept[1].ReportTime.ToString());
             Assert.Equal("network", kept[1].TypeToReport);
-            Assert.Equal(now.AddHours(-1).ToString(), DB.GetMostRecentEventTime(server).ToString());
+            Assert.Equal(now.AddMinutes(-30).ToString(), DB.GetMostRecentEventTime(server).ToString());
         }
 
         [Fact]
