@@ -411,7 +411,7 @@ namespace GUI {
                 //Encrypt the password
 
                 //Create the initial vector
-                NewPassword = DorriMex.Encrypt3DES(NewPassword, ref NewPasswordIVBytes);
+                NewPassword = DorriMex.Encrypt3DES(NewPassword, out NewPasswordIVBytes);
             }
 
             //Test to verify the server is valid

@@ -1722,7 +1722,7 @@ namespace GUI
         private void button1_Click(object sender, EventArgs e)
         {
             Clear("mapping");
-            DB.SaveSetting("stale_data","1");
+            DB.SaveSetting("StaleData","1");
         }
         private void button2_Click(object sender, EventArgs e)
         {
