@@ -78,7 +78,7 @@ namespace Service
             TrackedAddresses = DCReporter.GetTrackedAddresses();
 
             CurrentIPMap.Refresh();
-            AllADServers = DB.GetAllADServers();
+            AllADServers = DB.GetAllADServers() ?? new Hashtable(); // null when none is saved, which the DC catch-up cannot copy
             AllZenderiaDCs = DB.GetAllZenderiaDCs();
             DomainCredentials = DB.GetDomainCredentials();
             StartZenderiaDCMonitorThread();
