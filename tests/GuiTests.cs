@@ -555,5 +555,37 @@ namespace Security.Tests
                 DB.SyncPendingTableChanges();
             }
         }
+
+        [Fact]
+        public void G8_TheServiceIsStartedUnderMonoServiceAndStoppedAndItsStateShown()
+        {
+            string lockFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AgentService.lock");
+            Func<object, string> state = form => (bool)Get(Get(form, "ServiceRunningLabel"), "Visible") + "|" + (bool)Get(Get(form, "StartService"), "Enabled");
+            Window(form =>
+            {
+                form.DebugMode = false;
+                int starts = Sql("SELECT message FROM agent_log WHERE message LIKE @p0", "[2300] - %").Count;
+                Call(form, "CheckService", null, EventArgs.Empty);
+                Assert.Equal("False|True", state(form));
+                Handle(form, "StartService_Click");
+                try
+                {
+                    Assert.True(File.Exists(lockFile));
+                    Call(form, "CheckService", null, EventArgs.Empty);
+                    Assert.Equal("True|False", state(form));
+                    Agent.Until(() => Sql("SELECT message FROM agent_log WHERE message LIKE @p0", "[2300] - %").Count > starts);
+                    Assert.Equal(starts + 1, Sql("SELECT message FROM agent_log WHERE message LIKE @p0", "[2300] - %").Count);
+                    Assert.Contains("[1008] - Service started.", Sql("SELECT message FROM agent_log"));
+                }
+                finally
+                {
+                    Handle(form, "StopService_Click");
+                }
+                Assert.False(File.Exists(lockFile));
+                Call(form, "CheckService", null, EventArgs.Empty);
+                Assert.Equal("False|True", state(form));
+                Assert.Contains("[1007] - Service stopped.", Sql("SELECT message FROM agent_log"));
+            });
+        }
     }
 }

@@ -405,7 +405,7 @@ namespace Service
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            this.ServiceName = "Service1";
+            this.ServiceName = "AgentService";
         }
 
         /// <summary>
@@ -588,7 +588,7 @@ namespace Service
          // serviceInstaller1
          // 
          this.serviceInstaller1.Description = "Polls network logon information from Active Directory servers and reports user to IP address mappings to Firepower Management Centers";
-         this.serviceInstaller1.DisplayName = "Calranex Firepower User Agent for Active Directory";
+         this.serviceInstaller1.DisplayName = Properties.Resources.UserAgentTitle;
          this.serviceInstaller1.ServiceName = "AgentService";
          this.serviceInstaller1.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
          this.serviceInstaller1.AfterInstall += new System.Configuration.Install.InstallEventHandler(this.serviceInstaller1_AfterInstall);
