@@ -36,24 +36,24 @@ namespace Security.Tests
             settings["use_ZenderiaUserAgentConnectionString"] = "Data Source=" + DB.FileName;
         }
 
-        static object Get(object o, string name)
+        internal static object Get(object o, string name)
         {
             FieldInfo field = o.GetType().GetField(name, Any);
             return field != null ? field.GetValue(o) : o.GetType().GetProperty(name, Any).GetValue(o, null);
         }
 
-        static void Set(object o, string name, object value) { o.GetType().GetProperty(name).SetValue(o, value, null); }
+        internal static void Set(object o, string name, object value) { o.GetType().GetProperty(name).SetValue(o, value, null); }
 
-        static object Call(object o, string name, params object[] args)
+        internal static object Call(object o, string name, params object[] args)
         {
             return o.GetType().GetMethods(Any).First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(o, args);
         }
 
-        static void Handle(object form, string handler) { Call(form, handler, null, EventArgs.Empty); }
+        internal static void Handle(object form, string handler) { Call(form, handler, null, EventArgs.Empty); }
 
-        static string Text(object form, string control) { return (string)Get(Get(form, control), "Text"); }
+        internal static string Text(object form, string control) { return (string)Get(Get(form, control), "Text"); }
 
-        static void Enter(object form, string control, object value) { Set(Get(form, control), value is bool ? "Checked" : "Text", value); }
+        internal static void Enter(object form, string control, object value) { Set(Get(form, control), value is bool ? "Checked" : "Text", value); }
 
         static void Click(object form, string button) { Call(Get(form, button), "PerformClick"); }
 
@@ -90,7 +90,7 @@ namespace Security.Tests
         /// the button named by the answer (its text is returned), a file dialog by typing the answer
         /// as the file name, an entry form by the answer's action. A dialog left over is closed.
         /// </summary>
-        static List<string> Answering(Action job, params object[] answers)
+        internal static List<string> Answering(Action job, params object[] answers)
         {
             var said = new List<string>();
             var left = new Queue<object>(answers);
@@ -129,7 +129,7 @@ namespace Security.Tests
         }
 
         /// <summary>Runs a statement on the agent's database; a query gives its first column.</summary>
-        static List<string> Sql(string sql, params object[] values)
+        internal static List<string> Sql(string sql, params object[] values)
         {
             using (var connection = new SqlCeConnection(DB.ConnectionString))
             {
@@ -564,18 +564,22 @@ namespace Security.Tests
             Window(form =>
             {
                 form.DebugMode = false;
-                int starts = Sql("SELECT message FROM agent_log WHERE message LIKE @p0", "[2300] - %").Count;
                 Call(form, "CheckService", null, EventArgs.Empty);
                 Assert.Equal("False|True", state(form));
-                Handle(form, "StartService_Click");
                 try
                 {
-                    Assert.True(File.Exists(lockFile));
+                    // The service's start ends by clearing StaleData; it is stopped once started.
+                    HoldingAgents(() =>
+                    {
+                        DB.SaveSetting("StaleData", "1");
+                        Handle(form, "StartService_Click");
+                        Assert.True(File.Exists(lockFile));
+                        Agent.Until(() => DB.GetSetting("StaleData") == "0");
+                    });
+                    Assert.Contains("[1008] - Service started.", Sql("SELECT message FROM agent_log"));
                     Call(form, "CheckService", null, EventArgs.Empty);
                     Assert.Equal("True|False", state(form));
-                    Agent.Until(() => Sql("SELECT message FROM agent_log WHERE message LIKE @p0", "[2300] - %").Count > starts);
-                    Assert.Equal(starts + 1, Sql("SELECT message FROM agent_log WHERE message LIKE @p0", "[2300] - %").Count);
-                    Assert.Contains("[1008] - Service started.", Sql("SELECT message FROM agent_log"));
+                    Thread.Sleep(500);
                 }
                 finally
                 {

@@ -9,6 +9,7 @@ using System.Reflection;
 using QuariLor;
 using Tools;
 using Xunit;
+using static Security.Tests.GuiTests;
 
 namespace Security.Tests
 {
@@ -19,67 +20,25 @@ namespace Security.Tests
     /// </summary>
     public class TroubleshooterTests
     {
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
-        static readonly Assembly Forms = typeof(Troubleshooter).BaseType.Assembly;
-
-        static object Field(object form, string name) { return typeof(Troubleshooter).GetField(name, Any).GetValue(form); }
-
-        static object Prop(object o, string name) { return o.GetType().GetProperty(name).GetValue(o, null); }
-
-        static void Prop(object o, string name, object value) { o.GetType().GetProperty(name).SetValue(o, value, null); }
-
-        static string Text(Troubleshooter form, string control) { return (string)Prop(Field(form, control), "Text"); }
-
-        static void Enter(Troubleshooter form, string control, object value) { Prop(Field(form, control), value is bool ? "Checked" : "Text", value); }
-
         static void Handle(Troubleshooter form, string handler, params object[] args)
         {
-            typeof(Troubleshooter).GetMethod(handler, Any).Invoke(form, args.Length == 0 ? new object[] { null, EventArgs.Empty } : args);
+            Call(form, handler, args.Length == 0 ? new object[] { null, EventArgs.Empty } : args);
         }
 
         static void ShowTab(Troubleshooter form, int index)
         {
-            Prop(Field(form, "Options"), "SelectedIndex", index);
+            Set(Get(form, "Options"), "SelectedIndex", index);
             Handle(form, "TabChangeHandler");
         }
 
         static void DoubleClick(Troubleshooter form, string list, string item, string handler)
         {
-            Prop(Field(form, list), "SelectedItem", item);
+            Set(Get(form, list), "SelectedItem", item);
             Handle(form, handler);
         }
 
         /// <summary>Runs the job and returns the text of the message box it showed (null: none).</summary>
-        static string MessageOf(Action job)
-        {
-            string text = null;
-            object timer = Activator.CreateInstance(Forms.GetType("System.Windows.Forms.Timer"));
-            Prop(timer, "Interval", 100);
-            timer.GetType().GetEvent("Tick").AddEventHandler(timer, new EventHandler((s, e) =>
-            {
-                foreach (object box in ((IEnumerable)Forms.GetType("System.Windows.Forms.Application").GetProperty("OpenForms").GetValue(null, null)).Cast<object>().ToList())
-                    if (box.GetType().Name == "MessageBoxForm")
-                    {
-                        text = (string)box.GetType().GetField("msgbox_text", Any).GetValue(box);
-                        box.GetType().GetMethod("Close").Invoke(box, null);
-                    }
-            }));
-            Prop(timer, "Enabled", true);
-            try { job(); }
-            finally { ((IDisposable)timer).Dispose(); }
-            return text;
-        }
-
-        static void Sql(string sql, params object[] values)
-        {
-            using (var connection = new SqlCeConnection(DB.ConnectionString))
-            {
-                connection.Open();
-                var command = new SqlCeCommand(sql, connection);
-                for (int i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + i, values[i]);
-                command.ExecuteNonQuery();
-            }
-        }
+        static string MessageOf(Action job) { return Answering(job).SingleOrDefault(); }
 
         static void Unmap(string address) { Sql("DELETE FROM user_ip_mappings WHERE ipaddr = @p0", address); }
 
@@ -249,17 +208,17 @@ namespace Security.Tests
         public void T5_TheSettingsTabShowsTheSettingsTableAndRefillsIt()
         {
             Troubleshooter form = Open();
-            DataTable settings = ((ZenderiaUserAgentDataSet)Field(form, "zenderiaUserAgentDataSet")).settings;
+            DataTable settings = ((ZenderiaUserAgentDataSet)Get(form, "zenderiaUserAgentDataSet")).settings;
             int count = QuariLorTests.Count("SELECT COUNT(*) FROM settings");
             Assert.Equal(count, settings.Rows.Count);
             Assert.Contains(settings.Rows.Cast<DataRow>(), r => (string)r["setting"] == "DBSchemaRevision" && (string)r["value"] == DB.GetSetting("DBSchemaRevision"));
 
-            typeof(Troubleshooter).GetMethod("Show", Type.EmptyTypes).Invoke(form, null);
+            Call(form, "Show");
             try
             {
                 ShowTab(form, 4);
                 Assert.Equal(count, settings.Rows.Count);
-                Assert.Equal(count, Prop(Prop(Field(form, "dataGridView1"), "Rows"), "Count"));
+                Assert.Equal(count, Get(Get(Get(form, "dataGridView1"), "Rows"), "Count"));
             }
             finally
             {
@@ -273,7 +232,7 @@ namespace Security.Tests
             Troubleshooter form = Open();
             Enter(form, "SQLText", "SELECT setting, value FROM settings WHERE setting = 'DBSchemaRevision'");
             Handle(form, "Exec_Click");
-            DataTable result = (DataTable)Prop(Field(form, "QueryResult"), "DataSource");
+            DataTable result = (DataTable)Get(Get(form, "QueryResult"), "DataSource");
             Assert.Equal(DB.GetSetting("DBSchemaRevision"), result.Rows.Cast<DataRow>().Single()["value"]);
         }
 
@@ -316,8 +275,8 @@ namespace Security.Tests
             }
             Assert.False(form.DBExists);
             Assert.Equal(new[] { "CheckWorkstation", "CheckADServer", "CheckDC", "tabPage1" },
-                ((IEnumerable)Prop(Field(form, "Options"), "TabPages")).Cast<object>().Select(p => (string)Prop(p, "Name")));
-            Assert.False((bool)Prop(Field(form, "button4"), "Enabled"));
+                ((IEnumerable)Get(Get(form, "Options"), "TabPages")).Cast<object>().Select(p => (string)Get(p, "Name")));
+            Assert.False((bool)Get(Get(form, "button4"), "Enabled"));
         }
     }
 }
