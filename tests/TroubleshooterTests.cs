@@ -63,7 +63,7 @@ namespace Security.Tests
                 Enter(form, "WorkstationPassword", "Secret1");
                 Handle(form, "TestWSConnection_Click");
 
-                Assert.Matches("^Ping 127.0.0.3 (OK|FAIL)!\r\nConnect to workstation successful!\r\nt1owner\r\n$", Text(form, "ActualUserInfo"));
+                Assert.Equal("Ping 127.0.0.3 OK!\r\nConnect to workstation successful!\r\nt1owner\r\n", Text(form, "ActualUserInfo"));
                 Assert.StartsWith("User t1mapped@CORP\r\n  logged in since ", Text(form, "MappedUserInfo"));
             }
             finally
@@ -97,7 +97,7 @@ namespace Security.Tests
                 DoubleClick(form, "ADServerList", server, "populateADServerDetails");
 
                 Assert.Equal("Secret1", Text(form, "ADServerPassword"));
-                Assert.Matches("^Ping 127.0.0.4 (OK|FAIL)!\r\nAble to connect to read security logs. Polling OK. \r\n\r\nListener Successfully Attached. $", Text(form, "ADServerConnectInfo"));
+                Assert.Equal("Ping 127.0.0.4 OK!\r\nAble to connect to read security logs. Polling OK. \r\n\r\nListener Successfully Attached. ", Text(form, "ADServerConnectInfo"));
                 Agent.AddEvent(server, Agent.Logon(4624, "t2user", "10.77.2.1", 3, "Kerberos", DateTime.Now));
                 Agent.Until(() => Text(form, "ADServerConnectInfo").EndsWith("Real-time event received from 127.0.0.4."));
                 Assert.EndsWith("Listener Successfully Attached. Real-time event received from 127.0.0.4.", Text(form, "ADServerConnectInfo"));
@@ -136,30 +136,20 @@ namespace Security.Tests
         [Fact]
         public void T3_EachDCDoubleClickedOrWithATypedPasswordShowsItsReportFormat()
         {
-            // Both DCs as the service tests save them; the format-1 one, saved without a password (the
-            // Troubleshooter would send its own built-in one), gets the DC password for this test.
-            Hashtable dcs = Agent.DCs();
-            var saved = (Hashtable)dcs[Agent.Format1DC];
-            string dcPassword = Environment.GetEnvironmentVariable("DC_PASSWORD") ?? "dc-secret", iv;
-            Sql("UPDATE zenderia_dcs SET password = @p0, password_iv_bytes = @p1 WHERE host = @p2", DorriMex.Encrypt3DES(dcPassword, out iv), iv, Agent.Format1DC);
-            try
-            {
-                Troubleshooter form = Open();
-                ShowTab(form, 2);
-                DoubleClick(form, "DCList", Agent.Format2DC, "populateZenderiaDCDetails");
-                Assert.EndsWith("Zenderia DC is reachable and is 5.0.1 or above. \r\nAgent will use Zenderia.agent_messages", Text(form, "DCConnectInfo"));
-                DoubleClick(form, "DCList", Agent.Format1DC, "populateZenderiaDCDetails");
-                Assert.EndsWith("Zenderia DC is reachable and is 5.0 or below. \r\nAgent will use Zenderia.Messages_In", Text(form, "DCConnectInfo"));
+            // Both DCs as the service tests save them: the format-1 one without a password, so the
+            // Troubleshooter sends its own built-in one.
+            Agent.DCs();
+            Troubleshooter form = Open();
+            ShowTab(form, 2);
+            DoubleClick(form, "DCList", Agent.Format2DC, "populateZenderiaDCDetails");
+            Assert.EndsWith("Zenderia DC is reachable and is 5.0.1 or above. \r\nAgent will use Zenderia.agent_messages", Text(form, "DCConnectInfo"));
+            DoubleClick(form, "DCList", Agent.Format1DC, "populateZenderiaDCDetails");
+            Assert.EndsWith("Zenderia DC is reachable and is 5.0 or below. \r\nAgent will use Zenderia.Messages_In", Text(form, "DCConnectInfo"));
 
-                Enter(form, "ZenderiaDCName", Agent.Format2DC);
-                Enter(form, "ZendeRiaDCPassword", dcPassword);
-                Handle(form, "testDCConnect_Click");
-                Assert.EndsWith("Agent will use Zenderia.agent_messages", Text(form, "DCConnectInfo"));
-            }
-            finally
-            {
-                Sql("UPDATE zenderia_dcs SET password = @p0, password_iv_bytes = @p1 WHERE host = @p2", saved["password"], saved["password_iv_bytes"], Agent.Format1DC);
-            }
+            Enter(form, "ZenderiaDCName", Agent.Format2DC);
+            Enter(form, "ZendeRiaDCPassword", Environment.GetEnvironmentVariable("DC_PASSWORD") ?? "dc-secret");
+            Handle(form, "testDCConnect_Click");
+            Assert.EndsWith("Agent will use Zenderia.agent_messages", Text(form, "DCConnectInfo"));
         }
 
         [Fact]
@@ -245,7 +235,7 @@ namespace Security.Tests
                 Troubleshooter form = Open();
                 Enter(form, "SQLText", "DELETE FROM user_ip_mappings WHERE ipaddr = '10.77.6.1'");
                 Assert.Equal("Only SELECT statements are allowed", MessageOf(() => Handle(form, "Exec_Click")));
-                Assert.Equal(1, QuariLorTests.Count("SELECT COUNT(*) FROM user_ip_mappings WHERE ipaddr = '10.77.6.1'"));
+                Assert.Equal(1, QuariLorTests.Count("SELECT COUNT(*) FROM user_ip_mappings WHERE ipaddr = @p0", "10.77.6.1"));
 
                 Enter(form, "SQLText", "SELECT nothing FROM no_such_table");
                 Handle(form, "Exec_Click");

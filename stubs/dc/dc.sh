@@ -5,7 +5,10 @@
 # Usage: dc.sh start [ADDR...] | stop [ADDR...]   (no ADDR: both DCs)
 # Settings: DC_STATE_DIR (data, sockets, logs, certificates; default /tmp/zenderia-dc),
 #           DC_PASSWORD (the per-DC password a user would type; default dc-secret).
-# Each account takes the built-in password the code sends OR DC_PASSWORD.
+# Each account takes the built-in password the code sends OR DC_PASSWORD; etel_msg (the agent's
+# heartbeats, format 2 only, and the Troubleshooter) takes both programs' built-in ones. MySql.Data
+# follows one authentication switch only, so it reaches the first two passwords of an account:
+# etel_msg's first is the agent's on 127.0.0.1 and the Troubleshooter's on 127.0.0.2.
 set -u
 S=${DC_STATE_DIR:-/tmp/zenderia-dc}
 PW=${DC_PASSWORD:-dc-secret}
@@ -31,7 +34,7 @@ certs() {
 }
 
 schema() {  # SQL run as root at every start (idempotent)
-  local t u
+  local t u e="DEFAULT_PASSWORD_PLACEHOLDER INSERT,SELECT DEFAULT_DC_PASSWORD_PLACEHOLDER"
   if [ "$1" = 127.0.0.1 ]; then
     t="CREATE TABLE IF NOT EXISTS agent_messages (
       username VARCHAR(255), time INT UNSIGNED, ipaddr_v4 INT UNSIGNED, ipaddr_v6 VARBINARY(16),
@@ -39,14 +42,15 @@ schema() {  # SQL run as root at every start (idempotent)
   else
     t="CREATE TABLE IF NOT EXISTS Messages_In (
       source_serial VARCHAR(64), command_type VARCHAR(64), command_text TEXT);"
+    e="DEFAULT_DC_PASSWORD_PLACEHOLDER INSERT,SELECT DEFAULT_PASSWORD_PLACEHOLDER"
   fi
   echo "DELETE FROM mysql.global_priv WHERE user=''; FLUSH PRIVILEGES;
     CREATE DATABASE IF NOT EXISTS Zenderia; USE Zenderia; $t"
   for u in "agent_reader <DEFAULT_DB_PASSWORD> SELECT" "agent_msg <DB_PASSWORD> INSERT,SELECT" \
-           "etel_msg DEFAULT_PASSWORD_PLACEHOLDER INSERT,SELECT"; do
+           "etel_msg $e"; do
     set -- $u
     echo "CREATE OR REPLACE USER '$1'@'%' IDENTIFIED VIA mysql_native_password USING PASSWORD($(sq "$2"))
-      OR mysql_native_password USING PASSWORD($(sq "$PW")); GRANT $3 ON Zenderia.* TO '$1'@'%';"
+      OR mysql_native_password USING PASSWORD($(sq "$PW"))${4:+ OR mysql_native_password USING PASSWORD($(sq "$4"))}; GRANT $3 ON Zenderia.* TO '$1'@'%';"
   done
 }
 
