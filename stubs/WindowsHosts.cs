@@ -5,7 +5,6 @@
 //   <Host user="admin" password="Secret1">            (credentials: remote hosts only)
 //     <OperatingSystem Caption="..." />              (<X a="v"/> is a Win32_X with property a = v)
 //     <Process Name="explorer.exe" Owner="alice" Domain="CORP" />
-//     <Service Name="AgentService" StartName="LocalSystem" />
 //     <Events> Windows event XML: <Event xmlns=".../events/event"><System>..</System>
 //       <EventData>..</EventData><RenderingInfo><Message>..</Message></RenderingInfo></Event> ... </Events>
 //   </Host>

@@ -12,20 +12,19 @@ using Mono.Data.Sqlite;
 
 namespace System.Data.SqlServerCe
 {
-    public enum ResultSetOptions { None = 0, Updatable = 1, Scrollable = 2, Sensitive = 4, Insensitive = 8 }
+    public enum ResultSetOptions { Scrollable = 2 }
 
     public class SqlCeError
     {
-        public SqlCeError(int nativeError, string message) { NativeError = nativeError; Message = message; }
+        public SqlCeError(int nativeError) { NativeError = nativeError; }
         public int NativeError { get; private set; }
-        public string Message { get; private set; }
     }
 
     public class SqlCeException : Exception
     {
         public SqlCeException(string message, int nativeError, Exception inner) : base(message, inner)
         {
-            Errors = new List<SqlCeError> { new SqlCeError(nativeError, message) };
+            Errors = new List<SqlCeError> { new SqlCeError(nativeError) };
         }
         public List<SqlCeError> Errors { get; private set; }
     }

@@ -153,11 +153,7 @@ namespace System.Management
             {
                 ["Logfile"] = S("Channel"),
                 ["EventCode"] = ushort.Parse(S("EventID")),
-                ["RecordNumber"] = uint.Parse(S("EventRecordID") ?? "0"),
-                ["SourceName"] = sys?["Provider", WindowsHosts.EventNs]?.GetAttribute("Name"),
-                ["ComputerName"] = S("Computer"),
                 ["TimeGenerated"] = time,
-                ["TimeWritten"] = time,
                 ["Message"] = message?.Replace("\r\n", "\n").Replace("\n", "\r\n"),
             };
         }
