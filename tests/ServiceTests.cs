@@ -83,15 +83,17 @@ namespace Security.Tests
             return dcs;
         }
 
-        /// <summary>Rows on a DC, read as agent_reader with the typed DC password.</summary>
-        internal static List<string> Rows(string dc, string sql)
+        /// <summary>Rows on a DC, read as agent_reader with the typed DC password; values are @p0, @p1...</summary>
+        internal static List<string> Rows(string dc, string sql, params object[] values)
         {
             var rows = new List<string>();
             using (var connection = new MySqlConnection("server=" + dc + ";database=Zenderia;uid=agent_reader;password="
                 + (Environment.GetEnvironmentVariable("DC_PASSWORD") ?? "dc-secret") + ";SslMode=Preferred"))
             {
                 connection.Open();
-                using (MySqlDataReader reader = new MySqlCommand(sql, connection).ExecuteReader())
+                var command = new MySqlCommand(sql, connection);
+                for (int i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + i, values[i]);
+                using (MySqlDataReader reader = command.ExecuteReader())
                     while (reader.Read())
                         rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i)))));
             }
@@ -185,8 +187,8 @@ namespace Security.Tests
 
             Assert.Equal(new[] { "alice|" + net + "5||interactive", "bob|" + net + "6||network", "WS02|" + net + "7||machine", "carol|" + net + "250||interactive",
                 "dave|0.0.0.0|FD000000000000000000000000020010|interactive", "erin|" + net + "9||interactive" },
-                Agent.Rows(Agent.Format2DC, "SELECT username, INET_NTOA(ipaddr_v4), HEX(ipaddr_v6), message_type FROM agent_messages WHERE reporting_agent='" + agent + "' ORDER BY time"));
-            List<string> format1 = Agent.Rows(Agent.Format1DC, "SELECT DISTINCT command_text FROM Messages_In WHERE command_text LIKE '%\"" + net + "%'");
+                Agent.Rows(Agent.Format2DC, "SELECT username, INET_NTOA(ipaddr_v4), HEX(ipaddr_v6), message_type FROM agent_messages WHERE reporting_agent = @p0 ORDER BY time", agent));
+            List<string> format1 = Agent.Rows(Agent.Format1DC, "SELECT DISTINCT command_text FROM Messages_In WHERE command_text LIKE @p0", "%\"" + net + "%");
             Assert.Equal(4, format1.Count(row => row.StartsWith("a:6:{") && row.Contains("s:8:\"protocol\";s:5:\"ADLOG\";")));
             Assert.Contains(format1, row => row.Contains("s:5:\"data1\";s:5:\"alice\";") && row.Contains("s:10:\"ip_address\";s:" + (net.Length + 1) + ":\"" + net + "5\";")
                 && row.Contains("s:15:\"date_discovered\";i:" + MimeDex.DateTimeToUnixTime(time) + ";"));
@@ -217,7 +219,7 @@ namespace Security.Tests
                     new SFEventRecord(time, "victor", "10.3.0.15", "", "network"),
                 }, 2, "agent " + server);
                 Assert.Equal(new[] { "oscar", "victor", "walter" },
-                    Agent.Rows(Agent.Format2DC, "SELECT username FROM agent_messages WHERE ad_server='" + server + "' ORDER BY username"));
+                    Agent.Rows(Agent.Format2DC, "SELECT username FROM agent_messages WHERE ad_server = @p0 ORDER BY username", server));
             }
             finally
             {
@@ -247,10 +249,10 @@ namespace Security.Tests
                 Assert.Equal("available", DB.GetADServerInfo(server, true)["server_status"]);
 
                 Agent.AddEvent(server, Agent.Logon(4624, "rita", "10.4.0.5", 3, "Kerberos", DateTime.Now));
-                string sql = "SELECT username FROM agent_messages WHERE ad_server='" + server + "'";
-                Agent.Until(() => Agent.Rows(Agent.Format2DC, sql).Count > 0);
+                Func<List<string>> reported = () => Agent.Rows(Agent.Format2DC, "SELECT username FROM agent_messages WHERE ad_server = @p0", server);
+                Agent.Until(() => reported().Count > 0);
                 Assert.Equal(new[] { "rita|10.4.0.5|interactive" }, Agent.EventRecords(server));
-                Assert.Equal(new[] { "rita" }, Agent.Rows(Agent.Format2DC, sql));
+                Assert.Equal(new[] { "rita" }, reported());
 
                 File.WriteAllText(Agent.HostFile(server), File.ReadAllText(Agent.HostFile(server)).Replace("Secret1", "Changed9"));
                 ServiceSimulator.ADServerCheckerWork();
@@ -294,7 +296,7 @@ namespace Security.Tests
             Hashtable dc = (Hashtable)DB.GetAllZenderiaDCs()[Agent.Format1DC];
             Assert.Equal("available", dc["server_status"]);
             Assert.Equal("1", dc["data_format"]);
-            Assert.Single(Agent.Rows(Agent.Format1DC, "SELECT DISTINCT command_text FROM Messages_In WHERE command_text LIKE '%\"uma\";%\"" + address + "\";%'"));
+            Assert.Single(Agent.Rows(Agent.Format1DC, "SELECT DISTINCT command_text FROM Messages_In WHERE command_text LIKE @p0", "%\"uma\";%\"" + address + "\";%"));
         }
 
         [Fact]
@@ -314,7 +316,7 @@ namespace Security.Tests
             }
             int addresses = MimeDex.GetIPAddresses(System.Net.Dns.GetHostName())
                 .Count(ip => ip.IndexOf('%') == -1 && ip != "127.0.0.1" && ip != "0000:0000:0000:0000:0000:0000:0000:0001");
-            Assert.Equal(addresses, Agent.Rows(Agent.Format2DC, "SELECT username FROM agent_messages WHERE message_type='heartbeat' AND reporting_agent='" + agent + "'").Count);
+            Assert.Equal(addresses, Agent.Rows(Agent.Format2DC, "SELECT username FROM agent_messages WHERE message_type = 'heartbeat' AND reporting_agent = @p0", agent).Count);
             Assert.NotEqual(0, QuariLorTests.Count("SELECT COUNT(*) FROM agent_log WHERE message LIKE '[2320] - Reported heartbeat from % to 127.0.0.1.'"));
             Assert.NotEqual("unavailable", ((Hashtable)DB.GetAllZenderiaDCs()[Agent.Format2DC])["server_status"]);
         }
@@ -337,11 +339,11 @@ namespace Security.Tests
             Assert.Equal(new[] { "alice|" + workstation + "|logoff", "zoe|" + workstation + "|interactive" }, Agent.EventRecords(agent).Where(r => r.Contains("|" + workstation + "|")).OrderBy(r => r));
             Assert.Equal("zoe@" + domain, ((string[])DB.GetUserIPMappings()[workstation])[0]);
             Assert.Equal(new[] { "alice|logoff", "zoe|interactive" }, Agent.Rows(Agent.Format2DC,
-                "SELECT username, message_type FROM agent_messages WHERE domain='" + domain + "' ORDER BY username"));
+                "SELECT username, message_type FROM agent_messages WHERE domain = @p0 ORDER BY username", domain));
 
             Agent.Host(workstation, "Secret1", "<Process Name=\"explorer.exe\" Owner=\"zoe\" Domain=\"" + domain + "\" />");
             ServiceSimulator.checkSingleLoggedInUserNew(workstation, "zoe", domain);
-            Assert.Equal(2, Agent.Rows(Agent.Format2DC, "SELECT username FROM agent_messages WHERE domain='" + domain + "'").Count);
+            Assert.Equal(2, Agent.Rows(Agent.Format2DC, "SELECT username FROM agent_messages WHERE domain = @p0", domain).Count);
         }
 
         [Fact]
@@ -356,9 +358,7 @@ namespace Security.Tests
             });
             DB.UpdatePersistentUserMap("old" + stamp, "CORP", "10.8.0.1", now.AddHours(-9));
             DB.UpdatePersistentUserMap("new" + stamp, "CORP", "10.8.0.2", now.AddHours(-1));
-            string stat = "";
-            DB.ExecuteNonQuery("INSERT INTO agent_log (time, severity, message) VALUES ('" + now.AddDays(-8).ToString(new System.Globalization.CultureInfo("en-US"))
-                + "','debug','old debug " + stamp + "')", ref stat);
+            GuiTests.Sql("INSERT INTO agent_log (time, severity, message) VALUES (@p0, 'debug', @p1)", now.AddDays(-8), "old debug " + stamp);
             ServiceSimulator.DoDBMaintWork();
             Assert.Equal(new[] { "new|10.8.0.2|interactive" }, Agent.EventRecords("maint-" + stamp));
             Assert.False(DB.GetUserIPMappings().ContainsKey("10.8.0.1"));
