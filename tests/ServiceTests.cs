@@ -203,7 +203,7 @@ namespace Security.Tests
             DB.UpdateExcludedAddressesFromFileContents(new Hashtable { { "10.3.0.13", "" }, { "10.3.0.14", "" } });
             DB.SyncPendingTableChanges();
             File.WriteAllLines(Path.Combine(folder, "tracked_users.csv"), new[] { "OSCAR " });
-            File.WriteAllLines(Path.Combine(folder, "tracked_addresses.csv"), new[] { "10.3.0.14", "fd00::3:1" });
+            File.WriteAllLines(Path.Combine(folder, "tracked_addresses.csv"), new[] { "10.3.0.14", "fd00::3:1", "fd00::3:1" });
             try
             {
                 DCReporter.RefreshCaches();

@@ -728,10 +728,9 @@ namespace Service
                 foreach (string RawEntry in Entries)
                 {
                     string Entry = RawEntry.Trim();
-                    // The duplicate check uses the raw trimmed text, but v6 entries are stored
-                    // expanded. Two spellings of one v6 address therefore make Add throw
-                    // ArgumentException.
-                    if (!ExistingEntries.ContainsKey(Entry))
+                    // The duplicate check uses the key as stored, with v6 entries expanded, so
+                    // two spellings of one v6 address give one entry.
+                    if (!ExistingEntries.ContainsKey(which == "addresses" && MimeDex.IPAddressIsV6(Entry) ? MimeDex.INET6_Expand(Entry, true) : Entry))
                     {
                         if (which == "addresses" && MimeDex.IPAddressIsV6(Entry))
                         {
