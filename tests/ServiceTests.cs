@@ -297,6 +297,10 @@ namespace Security.Tests
             Assert.Equal("available", dc["server_status"]);
             Assert.Equal("1", dc["data_format"]);
             Assert.Single(Agent.Rows(Agent.Format1DC, "SELECT DISTINCT command_text FROM Messages_In WHERE command_text LIKE @p0", "%\"uma\";%\"" + address + "\";%"));
+            // A server whose catch-up fails (here: its domain is missing) is logged, not dropped silently.
+            DataSynchronizer.BringZenderiaDCUpToDate(dc, "1", new Hashtable { { server, new Hashtable { { "host", server } } } }, "agent " + server);
+            Assert.Equal(1, QuariLorTests.Count("SELECT COUNT(*) FROM agent_log WHERE message LIKE @p0", "[2101] - Unable to bring 127.0.0.2 up to date from " + server + ":%"));
+
         }
 
         [Fact]

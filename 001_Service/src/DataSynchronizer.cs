@@ -154,7 +154,7 @@ namespace Service
             foreach (DictionaryEntry ADServerEntry in AllADServersCopy)
             {
                 Hashtable ADServerInfo = (Hashtable)ADServerEntry.Value;
-                // A failure for one directory server is swallowed so the remaining servers are
+                // A failure for one directory server is logged and the remaining servers are
                 // still sent to this sensor.
                 try
                 {
@@ -166,12 +166,12 @@ namespace Service
                     if (AllEventPropertys.Count > 0) // in case something is wrong with db or it just got cleared
                     {
                         // DataFormat is converted per server inside the try, so a non-numeric
-                        // value fails every server silently rather than stopping the loop.
+                        // value fails (and logs) every server rather than stopping the loop.
                         DCReporter.ReportToSingleDC(ThisDCServer, ADServerInfo["host"].ToString(), ADServerInfo["domain"].ToString(), AllEventPropertys, Convert.ToInt16(DataFormat), AgentName);
                     }
                     AllEventPropertys = null;
                 }
-                catch (Exception e) { e.ToString(); }
+                catch (Exception e) { DB.Logging(LoggingSeverity.Error, "[2101] - Unable to bring " + ThisDCIP + " up to date from " + ADServerInfo["host"] + ": " + e.Message); }
 
                 ADServerInfo = null;
 

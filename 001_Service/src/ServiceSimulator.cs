@@ -244,9 +244,9 @@ namespace Service
                     }
                     catch (System.Exception err)
                     {
-                        // The exception is dropped. One failing server only loses its own status
+                        // The exception is logged. One failing server only loses its own status
                         // update for this pass.
-                        err.Message.ToString();
+                        DB.Logging(LoggingSeverity.Critical, "[2310] - Unable to check " + server + ": " + err.Message);
                     }
                 }
             }
