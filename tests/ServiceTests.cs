@@ -297,10 +297,10 @@ namespace Security.Tests
             Assert.Equal("available", dc["server_status"]);
             Assert.Equal("1", dc["data_format"]);
             Assert.Single(Agent.Rows(Agent.Format1DC, "SELECT DISTINCT command_text FROM Messages_In WHERE command_text LIKE @p0", "%\"uma\";%\"" + address + "\";%"));
+
             // A server whose catch-up fails (here: its domain is missing) is logged, not dropped silently.
             DataSynchronizer.BringZenderiaDCUpToDate(dc, "1", new Hashtable { { server, new Hashtable { { "host", server } } } }, "agent " + server);
             Assert.Equal(1, QuariLorTests.Count("SELECT COUNT(*) FROM agent_log WHERE message LIKE @p0", "[2101] - Unable to bring 127.0.0.2 up to date from " + server + ":%"));
-
         }
 
         [Fact]
@@ -363,6 +363,11 @@ namespace Security.Tests
             DB.UpdatePersistentUserMap("old" + stamp, "CORP", "10.8.0.1", now.AddHours(-9));
             DB.UpdatePersistentUserMap("new" + stamp, "CORP", "10.8.0.2", now.AddHours(-1));
             GuiTests.Sql("INSERT INTO agent_log (time, severity, message) VALUES (@p0, 'debug', @p1)", now.AddDays(-8), "old debug " + stamp);
+            // A pass that throws (here: no MessageCacheSize to read) does not stop the passes after it.
+            string cacheSize = DB.GetSetting("MessageCacheSize");
+            DB.SaveSetting("MessageCacheSize", null);
+            try { ServiceSimulator.DoDBMaintWork(); } catch (NullReferenceException) { }
+            DB.SaveSetting("MessageCacheSize", cacheSize);
             ServiceSimulator.DoDBMaintWork();
             Assert.Equal(new[] { "new|10.8.0.2|interactive" }, Agent.EventRecords("maint-" + stamp));
             Assert.False(DB.GetUserIPMappings().ContainsKey("10.8.0.1"));
@@ -373,6 +378,11 @@ namespace Security.Tests
             DB.SaveSetting("StaleData", "1");
             try
             {
+                // A reload that throws (here: on a DebugLogLevel it cannot read) is tried again.
+                string level = DB.GetSetting("DebugLogLevel");
+                DB.SaveSetting("DebugLogLevel", "");
+                try { ServiceSimulator.ConfigMonitor(null, null); } catch (FormatException) { }
+                DB.SaveSetting("DebugLogLevel", level);
                 ServiceSimulator.ConfigMonitor(null, null);
                 Assert.Equal(5000, ServiceSimulator.ADServerMonitorTimer.Interval);
                 Assert.Equal("0", DB.GetSetting("StaleData"));

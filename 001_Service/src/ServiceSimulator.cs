@@ -64,54 +64,60 @@ namespace Service
             // while StaleData stays "1"; StaleData is cleared only once the reload has finished.
             if (UpdatingConfig) { return; }
             UpdatingConfig = true;
-            SysSettings = DB.GetSystemSettingsCache();
-            ApplicationDebugLogLevel = Convert.ToInt16(SysSettings["DebugLogLevel"]);
-            DebugLogging("[2301] - Init caches", 1);
-
-            // The exclusion and tracking tables are reloaded from DCReporter's cache after it is
-            // refreshed, so the order of these calls matters.
-            DCReporter.RefreshCaches(); //re-reads excludedUsers and excludedAddresses from DB
-            ExcludedUsers = DCReporter.GetExcludedUsers();
-            ExcludedAddresses = DCReporter.GetExcludedAddresses();
-
-            TrackedUsers = DCReporter.GetTrackedUsers();
-            TrackedAddresses = DCReporter.GetTrackedAddresses();
-
-            CurrentIPMap.Refresh();
-            AllADServers = DB.GetAllADServers() ?? new Hashtable(); // null when none is saved, which the DC catch-up cannot copy
-            AllZenderiaDCs = DB.GetAllZenderiaDCs();
-            DomainCredentials = DB.GetDomainCredentials();
-            StartZenderiaDCMonitorThread();
-            StartADServerMonitorThread();
-            StartLogoutDetectionThread();
-            StartAllListeners();
-
-            SetServicePriority();
-
-            //Determine which IP versions the local system has
-            String hostName = System.Net.Dns.GetHostName();
-            System.Net.IPHostEntry myIPs = System.Net.Dns.GetHostEntry(hostName);
-            System.Net.IPAddress[] allIPs = myIPs.AddressList;
-            bool LocalHasv4 = false;
-            bool LocalHasv6 = false;
-            for (int i = 0; i < allIPs.Length; i++)
+            try
             {
-                if (MimeDex.IPAddressIsV6(allIPs[i].ToString()))
-                {
-                    LocalHasv6 = true;
-                }
-                else
-                {
-                    LocalHasv4 = true;
-                }
-            }
-            LocalHasV4 = LocalHasv4;
-            LocalHasV6 = LocalHasv6;
+                SysSettings = DB.GetSystemSettingsCache();
+                ApplicationDebugLogLevel = Convert.ToInt16(SysSettings["DebugLogLevel"]);
+                DebugLogging("[2301] - Init caches", 1);
 
-            // Clearing the flag last means a reload that throws partway leaves StaleData at "1",
-            // so ConfigMonitor tries again. UpdatingConfig also stays true in that case.
-            DB.SaveSetting("StaleData", "0");
-            UpdatingConfig = false;
+                // The exclusion and tracking tables are reloaded from DCReporter's cache after it is
+                // refreshed, so the order of these calls matters.
+                DCReporter.RefreshCaches(); //re-reads excludedUsers and excludedAddresses from DB
+                ExcludedUsers = DCReporter.GetExcludedUsers();
+                ExcludedAddresses = DCReporter.GetExcludedAddresses();
+
+                TrackedUsers = DCReporter.GetTrackedUsers();
+                TrackedAddresses = DCReporter.GetTrackedAddresses();
+
+                CurrentIPMap.Refresh();
+                AllADServers = DB.GetAllADServers() ?? new Hashtable(); // null when none is saved, which the DC catch-up cannot copy
+                AllZenderiaDCs = DB.GetAllZenderiaDCs();
+                DomainCredentials = DB.GetDomainCredentials();
+                StartZenderiaDCMonitorThread();
+                StartADServerMonitorThread();
+                StartLogoutDetectionThread();
+                StartAllListeners();
+
+                SetServicePriority();
+
+                //Determine which IP versions the local system has
+                String hostName = System.Net.Dns.GetHostName();
+                System.Net.IPHostEntry myIPs = System.Net.Dns.GetHostEntry(hostName);
+                System.Net.IPAddress[] allIPs = myIPs.AddressList;
+                bool LocalHasv4 = false;
+                bool LocalHasv6 = false;
+                for (int i = 0; i < allIPs.Length; i++)
+                {
+                    if (MimeDex.IPAddressIsV6(allIPs[i].ToString()))
+                    {
+                        LocalHasv6 = true;
+                    }
+                    else
+                    {
+                        LocalHasv4 = true;
+                    }
+                }
+                LocalHasV4 = LocalHasv4;
+                LocalHasV6 = LocalHasv6;
+
+                // Clearing StaleData last means a reload that throws partway leaves it at "1", so
+                // ConfigMonitor tries again.
+                DB.SaveSetting("StaleData", "0");
+            }
+            finally
+            {
+                UpdatingConfig = false;
+            }
         }
 
         public static void StartZenderiaDCMonitorThread()
@@ -141,12 +147,18 @@ namespace Service
             // but the check and the set are not atomic, so two threads can still start together.
             if (DCCheckInProgress || AllZenderiaDCs == null || AllZenderiaDCs.Count == 0) { return; }
             DCCheckInProgress = true;
-            DebugLogging(Properties.Resources.LogMessageStartDCCheck, 1);
+            try
+            {
+                DebugLogging(Properties.Resources.LogMessageStartDCCheck, 1);
 
-            DCReporter.CheckDCStatuses (AllZenderiaDCs, AllADServers, SysSettings["UniqueName"].ToString());
+                DCReporter.CheckDCStatuses (AllZenderiaDCs, AllADServers, SysSettings["UniqueName"].ToString());
 
-            DebugLogging(Properties.Resources.LogMessageEndDCCheck, 1);
-            DCCheckInProgress = false;
+                DebugLogging(Properties.Resources.LogMessageEndDCCheck, 1);
+            }
+            finally
+            {
+                DCCheckInProgress = false;
+            }
         }
 
         public static void StartADServerMonitorThread()
@@ -747,6 +759,7 @@ namespace Service
                     string DCHost = "";
                     string DCPassword = "";
                     string DCPasswordIVBytes = "";
+                    MySql.Data.MySqlClient.MySqlConnection conn = null;
                     try
                     {
                         Hashtable dc = (Hashtable)entry.Value;
@@ -760,7 +773,7 @@ namespace Service
                         {
                             continue;
                         }
-                        MySql.Data.MySqlClient.MySqlConnection conn = new MySql.Data.MySqlClient.MySqlConnection("server=" + DCHost + ";database=Zenderia;uid=etel_msg;password=" + DCPassword + ";SslMode=Preferred");
+                        conn = new MySql.Data.MySqlClient.MySqlConnection("server=" + DCHost + ";database=Zenderia;uid=etel_msg;password=" + DCPassword + ";SslMode=Preferred");
                         conn.Open();
                         MySql.Data.MySqlClient.MySqlCommand Command = new MySql.Data.MySqlClient.MySqlCommand();
                         Command.Connection = conn;
@@ -810,9 +823,9 @@ namespace Service
                     {
                         DB.Logging(LoggingSeverity.Critical, "[2321] - Unable to report heartbeat to " + DCHost + ". - " + err.Message);
                         // Any failure, including a failed insert after the connection opened,
-                        // marks the DC unavailable; in that case the connection is not closed
-                        // here.
+                        // marks the DC unavailable; in that case the connection is closed here.
                         DB.UpdateZenderiaDC(DCHost,0,"unavailable");
+                        if (conn != null) { conn.Dispose(); }
                     }
                     DCHost = null;
                 }
@@ -837,12 +850,18 @@ namespace Service
         public static void DoDBMaint(Object param) { DoDBMaintWork(); }
         public static void DoDBMaintWork()
         {
-            // The flag prevents overlap between the immediate pass and timer ticks; it is not
-            // reset if pruning throws.
+            // The flag prevents overlap between the immediate pass and timer ticks; it is reset
+            // even if pruning throws.
             if (PruningDatabase) { return; }
             PruningDatabase = true;
-            DB.PruneAgentLogs();
-            PruningDatabase = false;
+            try
+            {
+                DB.PruneAgentLogs();
+            }
+            finally
+            {
+                PruningDatabase = false;
+            }
         }
 
         //Garbage Collection Monitor
