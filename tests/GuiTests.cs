@@ -233,6 +233,9 @@ namespace Security.Tests
                 Assert.False(saved);
                 Assert.StartsWith("Changes not saved. Select an Active Directory Server Max Poll", said.Single());
                 Assert.NotEqual("10 minutes", DB.GetSetting("ADServerPollingInterval"));
+                // Closing the window and answering Yes: the failed save keeps it open.
+                Answering(() => Call(form, "Close"), "Yes", "OK");
+                Assert.False((bool)Get(form, "IsDisposed"));
             });
         }
 
@@ -255,6 +258,12 @@ namespace Security.Tests
         {
             string host = "127.0.0.77", error = null;
             Agent.Host(host, "Secret1", "");
+            // A server with only a link-local address leaves the local login IP empty.
+            var linkLocal = new ADEntryForm();
+            Enter(linkLocal, "ServerName", "fe80::1");
+            Handle(linkLocal, "CheckForLocalhost");
+            Assert.Equal("", Text(linkLocal, "LocalLoginIP"));
+            ((IDisposable)(object)linkLocal).Dispose();
             try
             {
                 Window(form =>
@@ -284,15 +293,28 @@ namespace Security.Tests
                     Call(form, "StyleADServerGrid", null, null);
                     Assert.Equal(Color.PaleGreen, BackColor(form, "ADServerGrid", Select(form, "ADServerGrid", host)));
 
-                    // Editing opens the saved entry.
+                    // Editing opens the saved entry; tabbing through the password keeps it.
                     DB.SyncPendingTableChanges();
                     Select(form, "ADServerGrid", host);
                     Answering(() => Handle(form, "EditADServer"), (Action<object>)(entry =>
                     {
+                        Handle(entry, "CheckPasswordEdited");
                         Enter(entry, "RealTime", false);
                         Click(entry, "ADServerOKButton");
+                        Call(entry, "Close"); // a refused save leaves it open
                     }));
                     Assert.Equal("false", DB.GetADServerInfo(host, false)["real_time"]);
+                    Hashtable edited = DB.GetADServerInfo(host, false);
+                    Assert.Equal("Secret1", DorriMex.Decrypt3DES((string)edited["password"], (string)edited["password_iv_bytes"]));
+                    // A new local login IP alone is a change that is saved.
+                    Select(form, "ADServerGrid", host);
+                    Answering(() => Handle(form, "EditADServer"), (Action<object>)(entry =>
+                    {
+                        Call(Get(Get(entry, "LocalLoginIP"), "Items"), "Add", "127.0.0.78");
+                        Enter(entry, "LocalLoginIP", "127.0.0.78");
+                        Click(entry, "ADServerOKButton");
+                    }));
+                    Assert.Equal("127.0.0.78", DB.GetADServerInfo(host, false)["local_login_ip"]);
 
                     Select(form, "ADServerGrid", host);
                     var said = Answering(() => Handle(form, "btnRemoveAD_Click"), "OK");
@@ -546,6 +568,13 @@ namespace Security.Tests
 
                     Handle(form, "StopService_Click");
                     Assert.False(form.AllSims.ContainsKey("sim"));
+
+                    // An edit whose pending row another window has renewed meanwhile is not written: the save says so.
+                    ((ZenderiaUserAgentDataSet4)Get(form, "excluded_users_data_set")).excluded_users.Rows.Cast<DataRow>().First(r => (string)r["username"] == "g9_user")["username"] = "g9_other";
+                    DB.InitShadowTables();
+                    bool saved = true;
+                    Assert.Equal("Changes not saved. Unable to save excluded users or addresses.", Answering(() => saved = (bool)Call(form, "SaveConfig"), "OK").Single());
+                    Assert.False(saved);
                 });
             }
             finally

@@ -192,6 +192,7 @@ namespace GUI {
         private string originalName = "";
         private string originalDomain = Environment.UserDomainName;
         private string originalOS = "";
+        private string originalLocalLoginIP = "";
         private CheckBox RealTime;
         private Label PasswordNotRequired;
         private Label AuthUserNotRequired;
@@ -218,6 +219,7 @@ namespace GUI {
             originalDomain = origDomain;
             originalRealTime = origRealTime;
             originalOS = OrigOS;
+            originalLocalLoginIP = origLocalLoginIP;
             ServerName.Text = origName;
             AuthUser.Text = origUser;
             Password.Text = "********";
@@ -287,7 +289,7 @@ namespace GUI {
                     LocalLoginIP.Items.Add("<select>");
                     LocalLoginIP.Text = "<select>";
                 }
-                else
+                else if (LocalLoginIP.Items.Count > 0)
                 {
                     LocalLoginIP.SelectedIndex = 0;
                 }
@@ -301,7 +303,7 @@ namespace GUI {
 
         private void CheckPasswordEdited(object sender, EventArgs e)
         {
-            if (Password.Text != originalPassword)
+            if (Password.Text != originalPassword && Password.Text != "********")
             {
                 PWIsEncrypted = false;
             }
@@ -342,6 +344,10 @@ namespace GUI {
                 textSaved = true;
             }
             if (NewRealTime != originalRealTime)
+            {
+                textSaved = true;
+            }
+            if (LocalLoginIP.Text != originalLocalLoginIP)
             {
                 textSaved = true;
             }

@@ -1452,7 +1452,8 @@ namespace GUI
 
         /// <summary>
         /// Returns false, without saving anything, when the agent name, poll lengths or excluded
-        /// users fail their checks. Settings are written only after every check passes.
+        /// users fail their checks. Settings are written only after every check passes. It also
+        /// returns false, with the settings written, when the excluded lists cannot be written.
         /// </summary>
         private Boolean SaveConfig()
         {
@@ -1539,17 +1540,20 @@ namespace GUI
             // Excluded user updates - the grids are already validated and de-duped via constraints in the VALUES CORE
             try
             {
-                // Users are saved before addresses. A failure in either is swallowed, and the save
-                // still reports success.
+                // Users are saved before addresses. A failure in either is reported and the save
+                // returns false, before the grids are reloaded, so the user's edits stay on screen.
                 this.excluded_users_table_adapter.Update(excluded_users_data_set);
                 this.excluded_addresses_table_adapter.Update(excluded_addresses_data_set);
             }
             catch (System.Data.DBConcurrencyException)
             {
+                MessageBox.Show("Changes not saved. Unable to save excluded users or addresses.");
+                return false;
             }
             catch (Exception)
             {
-                // Nothing.
+                MessageBox.Show("Changes not saved. Unable to save excluded users or addresses.");
+                return false;
             }
 
             // Update settings cache
@@ -1767,6 +1771,8 @@ namespace GUI
         private void UserAgent_FormClosed(object sender, FormClosingEventArgs e)
         {
             verifyFormClose();
+            // A failed save leaves the form undisposed: it stays open.
+            e.Cancel = !IsDisposed;
         }
 
         private void DebugLogLevel_SelectedIndexChanged(object sender, EventArgs e)
