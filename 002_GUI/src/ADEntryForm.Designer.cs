@@ -206,6 +206,7 @@ namespace GUI {
             InitializeComponent();
             Domain.Text = originalDomain;
             RealTime.Checked = true;
+            originalRealTime = true;
             ADServerOKButton.Text = "Add";
         }
 
@@ -442,8 +443,10 @@ namespace GUI {
                       }
                       else
                       {
-                          ADServerErrorText.Text = opsys[0];
+                          ADServerErrorText.Text = opsys[1];
                           ADServerErrorText.Visible = true;
+                          ADServerErrorText.ForeColor = Color.Red;
+                          return;
                       }
 
                       theUserAgent.InsertNewADServer(originalName, NewName, NewUser, NewPassword, NewPasswordIVBytes, NewDomain, RealTime.Checked, opsys[1], LocalLoginIP.Text);

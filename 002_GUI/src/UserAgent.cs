@@ -233,7 +233,7 @@ namespace GUI
         private void ExportLogs_Click(object sender, EventArgs e)
         {
             // Generate a default filename for the exported log file
-            string defaultfilename = Properties.Resources.DefaultLogsFilenamePrefix + DateTime.Now.ToString("yyyyMMddhhmmss");
+            string defaultfilename = Properties.Resources.DefaultLogsFilenamePrefix + DateTime.Now.ToString("yyyyMMddHHmmss");
 
             SaveFileDialog saveFileDialog1 = new SaveFileDialog();
             saveFileDialog1.Filter = "csv file (*.csv)|*.csv|txt file (*.txt)|*.txt|All Files (*.*)|*.*";
@@ -656,8 +656,8 @@ namespace GUI
                                     break;
                                 }
 
-                                // line is dupe
-                                if (import_set.ContainsKey(tline))
+                                // line is dupe, v6 compared expanded
+                                if (import_set.ContainsKey(MimeDex.IPAddressIsV6(tline) ? MimeDex.INET6_Expand(tline, true) : tline))
                                 {
                                     dupe_data = true;
                                     break;
