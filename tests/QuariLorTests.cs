@@ -53,6 +53,8 @@ namespace Security.Tests
 
         static void DecryptSaved() { Output(DorriMex.Decrypt3DES((string)Input[0], (string)Input[1])); }
 
+        static void ReadRevision() { Output(DB.GetSetting("DBSchemaRevision")); }
+
         [Fact]
         public void FirstRunCreatesEveryTableAndDefaultSettingAndASecondRunOpensThem()
         {
@@ -74,6 +76,25 @@ namespace Security.Tests
             DB.SaveSetting("LocalLoginIP", "10.9.9.9");
             Assert.Equal(settings["UniqueName"] + "|10.9.9.9", InNewRun(ReadUniqueName));
             DB.SaveSetting("LocalLoginIP", "");
+        }
+
+        [Fact]
+        public void ADatabaseOlderThan221WithoutADServersIsUpgraded()
+        {
+            string home = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName);
+            try
+            {
+                InNewRun(ReadRevision);
+                foreach (string table in new[] { "active_directory_servers", "pending_active_directory_servers" })
+                    GuiTests.Sql("ALTER TABLE " + table + " DROP COLUMN password_iv_bytes");
+                GuiTests.Sql("UPDATE settings SET value = '2.2.0' WHERE setting = 'DBSchemaRevision'");
+                Assert.Equal("2.5.0", InNewRun(ReadRevision));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(home);
+            }
         }
 
         [Fact]

@@ -601,9 +601,8 @@ namespace QuariLor
             }
             else
             {
-                // An empty table returns null rather than an empty Hashtable. UpdateDB's loop over
-                // this result relies on at least one row existing.
-                if (!results.HasRows) return null;
+                // An empty table returns null rather than an empty Hashtable.
+                if (!results.HasRows) RetVal = null;
                 while (results.Read())
                 {
                     Hashtable ThisEntry = new Hashtable();
@@ -1916,7 +1915,7 @@ namespace QuariLor
                         // The pending table's passwords are not re-encrypted here, and its IV
                         // column keeps its '' default until the next InitShadowTables copy.
                         Hashtable knownADServers = DB.GetAllADServers();
-                        foreach ( DictionaryEntry currentADServer in knownADServers )
+                        foreach ( DictionaryEntry currentADServer in knownADServers ?? new Hashtable() )
                         {
                             Hashtable adServerData = currentADServer.Value as Hashtable;
 
