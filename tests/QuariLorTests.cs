@@ -189,6 +189,29 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void LastPolledIsStampedOnThePolledServerOnly()
+        {
+            string polled = "polled-" + Guid.NewGuid().ToString("N"), other = "other-" + Guid.NewGuid().ToString("N");
+            string[] tables = { "active_directory_servers", "pending_active_directory_servers" };
+            foreach (string table in tables)
+                GuiTests.Sql("INSERT INTO " + table + " (host) VALUES (@p0), (@p1)", polled, other);
+            try
+            {
+                DB.UpdateADLastPolled(polled);
+                foreach (string table in tables)
+                {
+                    Assert.Equal(1, Count("SELECT COUNT(*) FROM " + table + " WHERE host = @p0 AND last_polled IS NOT NULL", polled));
+                    Assert.Equal(1, Count("SELECT COUNT(*) FROM " + table + " WHERE host = @p0 AND last_polled IS NULL", other));
+                }
+            }
+            finally
+            {
+                foreach (string table in tables)
+                    GuiTests.Sql("DELETE FROM " + table + " WHERE host IN (@p0, @p1)", polled, other);
+            }
+        }
+
+        [Fact]
         public void ReportingStateOnlyMovesForwardAndTheIntervalIsClampedToTheMaxPollLength()
         {
             string server = "state-" + Guid.NewGuid().ToString("N");

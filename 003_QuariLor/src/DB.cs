@@ -437,8 +437,8 @@ namespace QuariLor
         }
 
         /// <summary>
-        /// Stamps last_polled with the current local time on the saved table, then on the pending
-        /// table. The pending update is skipped when the first update fails.
+        /// Stamps the server's last_polled with the current local time on the saved table, then on
+        /// the pending table. The pending update is skipped when the first update fails.
         /// </summary>
         public static void UpdateADLastPolled(string ServerName)
         {
@@ -446,8 +446,8 @@ namespace QuariLor
             string SQL = "";
 
             // first update the "saved" table
-            SQL = "UPDATE active_directory_servers SET last_polled='" + DateTime.Now.ToString(usDate) + "' ";
-            DB.ExecuteNonQuery(SQL, ref Stat);
+            SQL = "UPDATE active_directory_servers SET last_polled='" + DateTime.Now.ToString(usDate) + "' WHERE host=@p0";
+            DB.ExecuteNonQuery(SQL, ref Stat, ServerName);
             if (Stat != "")
             {
                 DB.Logging(LoggingSeverity.warning, "[0245] - Unable to update last polled for " + ServerName + ": " + Stat);
@@ -456,8 +456,8 @@ namespace QuariLor
 
             // update the pending table
             Stat = "";
-            SQL = "UPDATE pending_active_directory_servers SET last_polled='" + DateTime.Now.ToString(usDate) + "' ";
-            DB.ExecuteNonQuery(SQL, ref Stat);
+            SQL = "UPDATE pending_active_directory_servers SET last_polled='" + DateTime.Now.ToString(usDate) + "' WHERE host=@p0";
+            DB.ExecuteNonQuery(SQL, ref Stat, ServerName);
             if (Stat != "")
             {
                 DB.Logging(LoggingSeverity.warning, "[0245] - Unable to update last polled for (p)" + ServerName + ": " + Stat);
@@ -2117,15 +2117,15 @@ namespace QuariLor
 
         /// <summary>
         /// All statements go through LOCK on the one shared connection. Errors come back as text in
-        /// stat instead of being thrown.
+        /// stat instead of being thrown. Values are passed as parameters @p0, @p1, ...
         /// </summary>
-        public static void ExecuteNonQuery(string SQL, ref string stat)
+        public static void ExecuteNonQuery(string SQL, ref string stat, params object[] values)
         {
             lock (LOCK)
             {
                 try
                 {
-                    DB._ExecuteNonQuery(SQL, ref stat);
+                    DB._ExecuteNonQuery(SQL, ref stat, values);
                 }
                 catch (Exception e)
                 {
@@ -2135,9 +2135,10 @@ namespace QuariLor
             }
         }
 
-        private static void _ExecuteNonQuery(string SQL, ref string stat)
+        private static void _ExecuteNonQuery(string SQL, ref string stat, params object[] values)
         {
             SqlCeCommand _command = new SqlCeCommand(SQL, Con);
+            for (int i = 0; i < values.Length; i++) _command.Parameters.AddWithValue("@p" + i, values[i]);
             try
             {
 
