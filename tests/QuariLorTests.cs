@@ -147,6 +147,15 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void NoMessageIsPrunedWhenTheMessageCacheIsNeverDelete()
+        {
+            string stamp = Guid.NewGuid().ToString("N");
+            GuiTests.Sql("INSERT INTO agent_log (time, severity, message) VALUES (@p0, 'warning', @p1)", DateTime.Now.AddDays(-2), stamp);
+            DB.PruneUserLogs();
+            Assert.Equal(1, LogRows(stamp, "warning"));
+        }
+
+        [Fact]
         public void PasswordsDecryptAfterARestartAndAWrongIVGivesEmpty()
         {
             string iv;

@@ -1521,9 +1521,9 @@ namespace QuariLor
         }
 
         /// <summary>
-        /// Keeps non-debug rows for the number of days chosen in MessageCacheSize. Any value not
-        /// listed, including "all (never delete)", falls back to one day. A missing setting makes
-        /// ToString throw.
+        /// Keeps non-debug rows for the number of days chosen in MessageCacheSize. "all (never
+        /// delete)" keeps them all; any other value not listed falls back to one day. A missing
+        /// setting makes ToString throw.
         /// </summary>
         public static void PruneUserLogs()
         {
@@ -1534,6 +1534,7 @@ namespace QuariLor
             if (LogPrefs == "30 days") ThisDaysHistory = 30;
             if (LogPrefs == "60 days") ThisDaysHistory = 60;
             if (LogPrefs == "90 days") ThisDaysHistory = 90;
+            if (LogPrefs == "all (never delete)") return;
             TimeSpan ThisSpan = new TimeSpan(ThisDaysHistory, 0, 0, 0);
             DateTime Now = System.DateTime.Now;
 
