@@ -128,6 +128,7 @@ namespace Security.Tests
             string longMessage = new string('x', 300) + stamp;
             DB.Logging(LoggingSeverity.Warning, longMessage);
             Assert.Equal(1, LogRows(longMessage.Substring(0, 250) + " ...", "warning"));
+            MimeDex.LogToAppLog("disk full [12]", LoggingSeverity.warning);
         }
 
         [Fact]

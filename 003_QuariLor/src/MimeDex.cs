@@ -66,9 +66,9 @@ namespace QuariLor
             //this takes logger types like "[2014]", turns the 4 chars after the bracket into an eventID and the first of them into a category
             if (Message.IndexOf("[") > -1 && Message.IndexOf("]") > -1)
             {
-                // Takes exactly four characters after the first "["; a message such as "[12]" that
-                // ends sooner throws ArgumentOutOfRangeException, which is not inside the try.
-                stringPos = Message.Substring(Message.IndexOf("[") + 1, 4);
+                // Takes up to four characters after the first "["; a message such as "[12]" that
+                // ends sooner gives "12]", which falls back to ID 0 below.
+                stringPos = Message.Substring(Message.IndexOf("[") + 1, Math.Min(4, Message.Length - Message.IndexOf("[") - 1));
                 try
                 {
                     // "[2014]" gives event ID 2014 and category 2. Non-numeric text falls back to
