@@ -226,12 +226,11 @@ namespace QuariLor
                 {
                     CheckDataType = "i";
                 }
-                // The length is the character count, which equals PHP's byte length only for
-                // single-byte text.
-                OutStr = OutStr + "s:" + de.Key.ToString().Length + ":\"" + de.Key.ToString() + "\";";
+                // The length is the UTF-8 byte count, as PHP reads it from the DC.
+                OutStr = OutStr + "s:" + Encoding.UTF8.GetByteCount(de.Key.ToString()) + ":\"" + de.Key.ToString() + "\";";
                 if (CheckDataType == "s")
                 {
-                    OutStr += "s:" + de.Value.ToString().Length + ":\"" + de.Value.ToString() + "\";";
+                    OutStr += "s:" + Encoding.UTF8.GetByteCount(de.Value.ToString()) + ":\"" + de.Value.ToString() + "\";";
                 }
                 if (CheckDataType == "i")
                 {
