@@ -243,6 +243,7 @@ namespace Security.Tests
             Assert.Equal(0u, MimeDex.INET_ATON("::1"));
             Assert.Equal("", MimeDex.PHPSerialize(new Hashtable()));
             Assert.Equal("a:1:{s:5:\"data1\";s:5:\"jos\u00e9\";}", MimeDex.PHPSerialize(new Hashtable { { "data1", "jos\u00e9" } }));
+            Assert.Equal("a:1:{s:2:\"ok\";s:4:\"True\";}", MimeDex.PHPSerialize(new Hashtable { { "ok", true } }));
             Assert.True(MimeDex.ValidServerName("dc-1.corp.local"));
             Assert.True(MimeDex.ValidServerName("fe80::1"));
             Assert.False(MimeDex.ValidServerName("bad name"));

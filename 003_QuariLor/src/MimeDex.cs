@@ -209,7 +209,8 @@ namespace QuariLor
             {
                 string xxx = de.Key.ToString();
                 StrType = de.Value.GetType().ToString();
-                CheckDataType = "";
+                // Values other than integers are written as strings of their text.
+                CheckDataType = "s";
                 if (StrType == "System.String")
                 {
                     CheckDataType = "s";
