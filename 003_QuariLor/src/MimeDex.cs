@@ -119,8 +119,8 @@ namespace QuariLor
             // Unspecified kinds are treated as local time before conversion.
             SourceTime = TimeZoneInfo.ConvertTimeToUtc(SourceTime);
             DateTime MYEPOCH = new DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
-            // The cast to int truncates fractions and overflows for dates after early 2038.
-            int secondsSinceEpoch = (int)(SourceTime - MYEPOCH).TotalSeconds;
+            // The cast to long truncates fractions.
+            long secondsSinceEpoch = (long)(SourceTime - MYEPOCH).TotalSeconds;
             return secondsSinceEpoch;
         }
 
@@ -367,9 +367,8 @@ namespace QuariLor
             StringBuilder r = new StringBuilder();
             foreach (byte b in utf8_bytes)
             {
-                // Format "X" has no padding, so bytes below 0x10 give one digit and the output
-                // cannot be split back into bytes.
-                r.Append(b.ToString("X"));
+                // Format "X2" pads to two digits, so bytes below 0x10 keep the output splittable.
+                r.Append(b.ToString("X2"));
             }
             ascii = null;
             utf8 = null;
