@@ -361,6 +361,7 @@ namespace QuariLor
             if (Stat != "" || !results.HasRows)
             {
                 DB.Logging(LoggingSeverity.error, "[0200] - Unable to get setting '" + SettingName + "'. - " + Stat);
+                if (results != null) results.Dispose();
                 return "";
             }
             // ReadFirst is safe here only because HasRows was checked above.
@@ -654,15 +655,14 @@ namespace QuariLor
                 DB.Logging(LoggingSeverity.error, "[2055] Failed to execute DC-Password related count query");
                 RetVal = false;
             }
-            else
+            else if (results.HasRows)
             {
-                if (!results.HasRows) return false;
                 results.ReadFirst();
                 var count = results.GetInt32(0);
                 bool isDCPasswordAvaialable = count <
                                               6 ? false : true;
                 if (isDCPasswordAvaialable)
-                    return true;
+                    RetVal = true;
             }
 
             if (results != null)
@@ -1217,7 +1217,7 @@ namespace QuariLor
             String SQL = @"SELECT address FROM excluded_addresses";
             SqlCeResultSet results = null;
             DB.ExecuteQuery(ref results, SQL, ref Stat);
-            while (results.Read())
+            while (results != null && results.Read())
             {
                 String Key = results.IsDBNull(0) ? "" : results.GetString(0);
                 if (Key != "")
@@ -1288,7 +1288,7 @@ namespace QuariLor
 
         public static void ClearMessageLog(bool IncludingDebug)
         {
-            var SQL = "DELETE FROM agent_log where severity <> 'debug' ";
+            var SQL = IncludingDebug ? "DELETE FROM agent_log " : "DELETE FROM agent_log where severity <> 'debug' ";
             var Stat = "";
             DB.ExecuteNonQuery(SQL, ref Stat);
             if (Stat != "")
@@ -1347,7 +1347,7 @@ namespace QuariLor
 
         /// <summary>
         /// Empty or whitespace messages are ignored. Longer messages are cut to fit the
-        /// 255-character message column: text over 256 characters keeps its first 250 characters
+        /// 255-character message column: text over 255 characters keeps its first 250 characters
         /// plus " ...".
         /// </summary>
         public static void Logging(LoggingSeverity Severity, string Message)
@@ -1364,7 +1364,7 @@ namespace QuariLor
             {
                 return;
             }
-            if (Message.Length > 256)
+            if (Message.Length > 255)
             {
                 Message = Message.Substring(0, 250) + " ...";
             }
@@ -1871,15 +1871,13 @@ namespace QuariLor
                 {
                     DB.Logging("There were issues bringing the database up to date. Stop Service. Close UI. Delete database file. " +
                                  "Restart UI. Details follow.");
+                    if (Stat1 != "") DB.Logging("[9999] - (1) " + Stat1);
+                    if (Stat2 != "") DB.Logging("[9999] - (2) " + Stat2);
+                    if (Stat3 != "") DB.Logging("[9999] - (3) " + Stat3);
+                    if (Stat4 != "") DB.Logging("[9999] - (4) " + Stat4);
+                    if (Stat5 != "") DB.Logging("[9999] - (5) " + Stat5);
                     return;
                 }
-                // These lines run only when every Stat is empty, because the return above fires on
-                // any failure.
-                if (Stat1 != "") DB.Logging("[9999] - (1) " + Stat1);
-                if (Stat2 != "") DB.Logging("[9999] - (2) " + Stat2);
-                if (Stat3 != "") DB.Logging("[9999] - (3) " + Stat3);
-                if (Stat4 != "") DB.Logging("[9999] - (4) " + Stat4);
-                if (Stat5 != "") DB.Logging("[9999] - (5) " + Stat5);
             }
 
             // Files from these revisions get the default ACL applied on upgrade.
