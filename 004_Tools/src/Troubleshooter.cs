@@ -34,6 +34,10 @@ namespace Tools
         private Dictionary<string, ZenderiaInfo> AllZenderias;
         public static Hashtable Listeners = new Hashtable();
         public System.Windows.Forms.Timer MonitorTimer = new System.Windows.Forms.Timer();
+        // Declare PerformanceCounter objects outside the try-catch statements
+        // They are made on the first tick and read again on each later one: a counter's first
+        // CPU sample is always zero.
+        private PerformanceCounter memPerfCounter, cpuPerfCounter, threadPerfCounter;
 
 
         //Variables for v6 checking
@@ -104,8 +108,6 @@ namespace Tools
         private void GetServiceStats(object source, EventArgs e) {
             string statstr = "";
 
-            // Declare PerformanceCounter objects outside the try-catch statements
-            PerformanceCounter memPerfCounter, cpuPerfCounter, threadPerfCounter;
             Double currMem, currCpu, currThreads;
             // Catch any exceptions during PerformanceCounter initialization
             try
@@ -113,14 +115,16 @@ namespace Tools
                 // The counters read the process instance named "AgentService". If that process is
                 // not running, creating or reading them throws, and the catch logs that stats are
                 // unavailable.
-                memPerfCounter = new PerformanceCounter("Process", "Working Set");
-                memPerfCounter.InstanceName = "AgentService";
+                if (threadPerfCounter == null) {
+                    memPerfCounter = new PerformanceCounter("Process", "Working Set");
+                    memPerfCounter.InstanceName = "AgentService";
 
-                cpuPerfCounter = new PerformanceCounter("Process", "% Processor Time");
-                cpuPerfCounter.InstanceName = "AgentService";
+                    cpuPerfCounter = new PerformanceCounter("Process", "% Processor Time");
+                    cpuPerfCounter.InstanceName = "AgentService";
 
-                threadPerfCounter = new PerformanceCounter("Process", "Thread Count");
-                threadPerfCounter.InstanceName = "AgentService";
+                    threadPerfCounter = new PerformanceCounter("Process", "Thread Count");
+                    threadPerfCounter.InstanceName = "AgentService";
+                }
 
                 currMem = memPerfCounter.NextValue();
                 currCpu = cpuPerfCounter.NextValue();
@@ -135,7 +139,7 @@ namespace Tools
             }
             catch
             {
-                // if there is an exception, PerformanceCounter objects will not be initialized, and this block will be executed
+                // if there is an exception, PerformanceCounter objects could not be initialized or read, and this block will be executed
                 statstr = System.DateTime.Now.ToString() + " - " + "Service stats not available.";
             }
             
