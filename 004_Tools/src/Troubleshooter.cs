@@ -647,12 +647,13 @@ namespace Tools
                 ADServerConnectInfo.Text += "\r\nListener Successfully Attached. ";
 
                 ServerPassword.Dispose();
-                // Listeners is static and keyed by server name, so only the first watcher attached
-                // for a server is kept. Later test runs for the same name do not replace it.
-                if (!Listeners.ContainsKey(ServerName))
+                // Listeners is static and keyed by server name. A later test run for the same name
+                // disposes the watcher attached before and keeps the new one.
+                if (Listeners.ContainsKey(ServerName))
                 {
-                    Listeners[ServerName] = logListen;
+                    ((EventLogWatcher)Listeners[ServerName]).Dispose();
                 }
+                Listeners[ServerName] = logListen;
 
             }
             catch (Exception ex)
@@ -665,7 +666,14 @@ namespace Tools
 
         private void DummyCallback(object obj, EventRecordWrittenEventArgs arg, string ADServer)
         {
+            // The watcher calls back on a thread of its own: the text box is updated on the window's.
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new MethodInvoker(() => DummyCallback(obj, arg, ADServer)));
+                return;
+            }
             ADServerConnectInfo.Text += "Real-time event received from " + ADServer + ".";
+            if (!Listeners.ContainsKey(ADServer)) { return; }
             // Remove the event handler that triggers DummyCallback
             var logListen = (EventLogWatcher)Listeners[ADServer];
             logListen.EventRecordWritten -= (sender2, e2) => DummyCallback(sender2, e2, ADServer);
@@ -673,6 +681,7 @@ namespace Tools
             logListen.Enabled = false;
             // And get rid of the EventLogWatcher.
             logListen.Dispose();
+            Listeners.Remove(ADServer);
         }
 
         // test SF DC connection button event handler
