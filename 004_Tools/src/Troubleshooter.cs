@@ -252,7 +252,7 @@ namespace Tools
                     }
                 }
             } catch (Exception ex) {
-                ex.ToString();
+                DCConnectInfo.Text = "Unable to read the DC list. " + ex.Message;
                 RS = null;
             } finally {
                 if (SQLCECommand != null) {
@@ -444,7 +444,7 @@ namespace Tools
                 // execute query
                 RS = SQLCECommand.ExecuteResultSet(ResultSetOptions.Scrollable);
             } catch (Exception ex) {
-                ex.ToString();
+                MappedUserInfo.Text = "Unable to read the user map. " + ex.Message;
                 RS = null;
             } finally {
                 if (SQLCECommand != null) {
@@ -454,9 +454,9 @@ namespace Tools
                 }
             }
 
-            if (RS == null || !RS.HasRows) {
+            if (RS != null && !RS.HasRows) {
                 MappedUserInfo.Text = "No user currently mapped for this system";
-            } else {
+            } else if (RS != null) {
                 MappedUserInfo.Text = "";
                 while (RS.Read()) {
                     // insert into list
