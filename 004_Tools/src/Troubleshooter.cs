@@ -215,8 +215,8 @@ namespace Tools
             String SQL = "SELECT host,password,password_iv_bytes FROM zenderia_dcs";
 
             SqlCeResultSet RS = null;
-            SqlCeConnection SQLCEConnection = new SqlCeConnection(ConnectionString);
-            SqlCeCommand SQLCECommand = new SqlCeCommand("", SQLCEConnection);
+            SqlCeConnection SQLCEConnection = null;
+            SqlCeCommand SQLCECommand = null;
 
             try {
                 // setup SQLCE connections/commands
@@ -424,8 +424,8 @@ namespace Tools
             SqlCeResultSet RS = null;
 
             // sql versions
-            SqlCeConnection SQLCEConnection = new SqlCeConnection(ConnectionString);
-            SqlCeCommand SQLCECommand = new SqlCeCommand("", SQLCEConnection);
+            SqlCeConnection SQLCEConnection = null;
+            SqlCeCommand SQLCECommand = null;
 
             try {
                 // setup SQLCE connections/commands
@@ -940,8 +940,8 @@ namespace Tools
                             "FROM user_ip_mappings ORDER BY time desc";
 
             SqlCeResultSet RS = null;
-            SqlCeConnection SQLCEConnection = new SqlCeConnection(ConnectionString);
-            SqlCeCommand SQLCECommand = new SqlCeCommand("", SQLCEConnection);
+            SqlCeConnection SQLCEConnection = null;
+            SqlCeCommand SQLCECommand = null;
 
             // output variables
             string ipaddr;
@@ -1085,6 +1085,8 @@ namespace Tools
             if (query.ToLower().IndexOf("update") > -1) { queryPassed = false; }
             if (query.ToLower().IndexOf("delete") > -1) { queryPassed = false; }
             if (query.ToLower().IndexOf("insert") > -1) { queryPassed = false; }
+            // Anything that does not start with SELECT is refused as well.
+            if (!query.ToLower().StartsWith("select")) { queryPassed = false; }
             // SQL is "sounding" like an SQL injection
             if (queryPassed == false) {
                 MessageBox.Show("Only SELECT statements are allowed");
@@ -1092,8 +1094,8 @@ namespace Tools
             }
 
             try {
-                SqlCeConnection SQLCEConnection = new SqlCeConnection(ConnectionString);
-                SqlCeCommand SQLCECommand = new SqlCeCommand("", SQLCEConnection);
+                SqlCeConnection SQLCEConnection = null;
+                SqlCeCommand SQLCECommand = null;
 
                 // setup SQLCE connections/commands
                 SQLCEConnection = new SqlCeConnection(ConnectionString);
@@ -1102,6 +1104,8 @@ namespace Tools
 
                 // setup query
                 SQLCECommand.CommandText = query;
+                SQLCECommand.Dispose();
+                SQLCEConnection.Dispose();
 
                 // The query runs on its own connection inside a using block, and the grid is bound
                 // to a fresh DataTable, so the previous result is replaced.
