@@ -111,6 +111,15 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ADoubleClickOnNoListedServerDoesNothing()
+        {
+            Troubleshooter form = Open();
+            DoubleClick(form, "ADServerList", null, "populateADServerDetails");
+            DoubleClick(form, "DCList", null, "populateZenderiaDCDetails");
+            Assert.Equal("", Text(form, "ADServerConnectInfo") + Text(form, "DCConnectInfo"));
+        }
+
+        [Fact]
         public void AnADServerWithAWrongPasswordShowsTheAuthenticationError()
         {
             Agent.Host("127.0.0.5", "Secret1", "");

@@ -158,6 +158,7 @@ namespace Tools
 
         // event handler for listbox selection
         private void populateADServerDetails(object sender, EventArgs e) {
+            if (ADServerList.SelectedItem == null) return;
             string selected = ADServerList.SelectedItem.ToString();
 
             // The selected host must be a key loaded by populateADServerList. The stored password
@@ -175,6 +176,7 @@ namespace Tools
 
         // event handler for listbox selection
         private void populateZenderiaDCDetails(object sender, EventArgs e) {
+            if (DCList.SelectedItem == null) return;
             string selected = DCList.SelectedItem.ToString();
             ZenderiaDCName.Text = selected;
 
