@@ -480,7 +480,7 @@ namespace Security.Tests
         public void G6_LogsShowNewestFirstFlagNewEventsShowDebugAndAreExportedAndCleared()
         {
             string stamp = Guid.NewGuid().ToString("N").Substring(0, 8), export = TempFile(null);
-            DB.Logging(LoggingSeverity.Info, "g6 first " + stamp);
+            DB.Logging(LoggingSeverity.information, "g6 first " + stamp);
             try
             {
                 Window(form =>
@@ -493,8 +493,8 @@ namespace Security.Tests
                     Assert.Contains(log.Rows.Cast<DataRow>(), r => (string)r["message"] == "g6 first " + stamp);
 
                     Thread.Sleep(1100);
-                    DB.Logging(LoggingSeverity.Info, "g6 second " + stamp);
-                    DB.Logging(LoggingSeverity.Debug, "g6 debug " + stamp);
+                    DB.Logging(LoggingSeverity.information, "g6 second " + stamp);
+                    DB.Logging(LoggingSeverity.debug, "g6 debug " + stamp);
                     Handle(form, "CheckRefreshLogGrid");
                     Assert.True((bool)Get(Get(form, "NewEventsLabel"), "Visible"));
                     Handle(form, "RefreshEventLogView_Click");

@@ -108,9 +108,9 @@ namespace Security.Tests
         public void EachMessageIsLoggedOnceWithItsSeverityAndDebugMessagesByLevel()
         {
             string stamp = Guid.NewGuid().ToString("N");
-            DB.Logging(LoggingSeverity.Error, "error " + stamp);
-            DB.Logging(LoggingSeverity.Critical, "critical " + stamp);
-            DB.Logging(LoggingSeverity.Warning, "warning " + stamp);
+            DB.Logging(LoggingSeverity.error, "error " + stamp);
+            DB.Logging(LoggingSeverity.error, "critical " + stamp);
+            DB.Logging(LoggingSeverity.warning, "warning " + stamp);
             DB.Logging("information " + stamp);
             Assert.Equal(1, LogRows("error " + stamp, "error"));
             Assert.Equal(1, LogRows("critical " + stamp, "error"));
@@ -119,14 +119,14 @@ namespace Security.Tests
             Assert.Equal(4, Count("SELECT COUNT(*) FROM agent_log WHERE message LIKE @p0", "%" + stamp));
 
             // DebugLogLevel is 1: level 2 is dropped, level 1 is kept as 'debug'.
-            DB.Logging(LoggingSeverity.Notice, "level two " + stamp, 2);
-            DB.Logging(LoggingSeverity.Notice, "level one " + stamp, 1);
+            DB.Logging(LoggingSeverity.debug, "level two " + stamp, 2);
+            DB.Logging(LoggingSeverity.debug, "level one " + stamp, 1);
             Assert.Equal(0, Count("SELECT COUNT(*) FROM agent_log WHERE message = @p0", "level two " + stamp));
             Assert.Equal(1, LogRows("level one " + stamp, "debug"));
 
-            DB.Logging(LoggingSeverity.Error, "   ");
+            DB.Logging(LoggingSeverity.error, "   ");
             string longMessage = new string('x', 300) + stamp;
-            DB.Logging(LoggingSeverity.Warning, longMessage);
+            DB.Logging(LoggingSeverity.warning, longMessage);
             Assert.Equal(1, LogRows(longMessage.Substring(0, 250) + " ...", "warning"));
             MimeDex.LogToAppLog("disk full [12]", LoggingSeverity.warning);
         }
@@ -138,7 +138,7 @@ namespace Security.Tests
             DB.SaveSetting("MessageCacheSize", "0 (do not keep)");
             try
             {
-                DB.Logging(LoggingSeverity.Error, "not kept " + stamp);
+                DB.Logging(LoggingSeverity.error, "not kept " + stamp);
             }
             finally
             {

@@ -278,13 +278,13 @@ namespace GUI
                             logfile.WriteLine("\"" + row[0] + "\"," + "\"" + row[1] + "\"," + "\"" + row[2] + "\"");
                         }
 
-                        DB.Logging(LoggingSeverity.Info, "[1000] - Agent Message Log exported.");
+                        DB.Logging(LoggingSeverity.information, "[1000] - Agent Message Log exported.");
                         MessageBox.Show("Logs written to file.");
 
                     }
                     catch
                     {
-                        DB.Logging(LoggingSeverity.Error, "[1001] - Unable to write export file.");
+                        DB.Logging(LoggingSeverity.error, "[1001] - Unable to write export file.");
                         MessageBox.Show("Unable to write Logs to file.");
                     }
                     finally
@@ -300,7 +300,7 @@ namespace GUI
                 }
                 else
                 {
-                    DB.Logging(LoggingSeverity.Info, "[1000] - No log data retrieved.");
+                    DB.Logging(LoggingSeverity.information, "[1000] - No log data retrieved.");
                 }
 
                 // Refresh log grid in main thread
@@ -512,7 +512,7 @@ namespace GUI
                         if (invalid_data || dupe_data)
                         {
                             MessageBox.Show("File contains invalid or duplicate data [line " + current_line + "].", "Warning", MessageBoxButtons.OK);
-                            DB.Logging(LoggingSeverity.Warning, "[1021] Unable to import excluded users. File contains invalid or duplicate data.");
+                            DB.Logging(LoggingSeverity.warning, "[1021] Unable to import excluded users. File contains invalid or duplicate data.");
                             return;
                         }
                         else
@@ -530,13 +530,13 @@ namespace GUI
                             {
                                 message = "Data successfully imported.";
                                 type = "Success";
-                                DB.Logging(LoggingSeverity.Info, "[1022] New excluded users file successfully imported. ");
+                                DB.Logging(LoggingSeverity.information, "[1022] New excluded users file successfully imported. ");
                             }
                             else
                             {
                                 message = "An error occured. See the logs for details";
                                 type = "Warning";
-                                DB.Logging(LoggingSeverity.Warning, "[1023] New excluded users file not imported due to errors. ");
+                                DB.Logging(LoggingSeverity.warning, "[1023] New excluded users file not imported due to errors. ");
                             }
 
                             MessageBox.Show(message, type, MessageBoxButtons.OK);
@@ -590,16 +590,16 @@ namespace GUI
                     {
                          // The buffer is written as UTF-8 bytes without a byte-order mark.
                          File.WriteAllBytes(saveFileDialog1.FileName, ASCIIEncoding.UTF8.GetBytes(buffer));
-                         DB.Logging(LoggingSeverity.Info, "[1015] - Excluded users exported.");
+                         DB.Logging(LoggingSeverity.information, "[1015] - Excluded users exported.");
                     }
                     catch
                     {
-                        DB.Logging(LoggingSeverity.Error, "[1016] - Unable to write excluded users export file.");
+                        DB.Logging(LoggingSeverity.error, "[1016] - Unable to write excluded users export file.");
                     }
                 }
                 else
                 {
-                    DB.Logging(LoggingSeverity.Info, "[1017] - No excluded users to export.");                    
+                    DB.Logging(LoggingSeverity.information, "[1017] - No excluded users to export.");                    
                 }
             }
         }
@@ -676,7 +676,7 @@ namespace GUI
                             if (invalid_data || dupe_data)
                             {
                                 MessageBox.Show("File contains invalid or duplicate data [line " + current_line + "].", "Error", MessageBoxButtons.OK);
-                                DB.Logging(LoggingSeverity.Warning, "[1024] Unable to import excluded addresses. File contains invalid or duplicate data.");
+                                DB.Logging(LoggingSeverity.warning, "[1024] Unable to import excluded addresses. File contains invalid or duplicate data.");
                                 return;
                             }
                             else
@@ -694,13 +694,13 @@ namespace GUI
                                 {
                                     message = "Data successfully imported.";
                                     type = "Success";
-                                    DB.Logging(LoggingSeverity.Info, "[1025] New excluded addresses file successfully imported. ");
+                                    DB.Logging(LoggingSeverity.information, "[1025] New excluded addresses file successfully imported. ");
                                 }
                                 else
                                 {
                                     message = "An error occured. See the logs for details";
                                     type = "Warning";
-                                    DB.Logging(LoggingSeverity.Warning, "[1026] New excluded users file not imported due to errors. ");
+                                    DB.Logging(LoggingSeverity.warning, "[1026] New excluded users file not imported due to errors. ");
                                 }
 
                                 MessageBox.Show(message, type, MessageBoxButtons.OK);
@@ -750,16 +750,16 @@ namespace GUI
                     try
                     {
                         File.WriteAllBytes(saveFileDialog1.FileName, ASCIIEncoding.UTF8.GetBytes(buffer));
-                        DB.Logging(LoggingSeverity.Info, "[1018] - Excluded addresses exported.");
+                        DB.Logging(LoggingSeverity.information, "[1018] - Excluded addresses exported.");
                     }
                     catch
                     {
-                        DB.Logging(LoggingSeverity.Error, "[1019] - Unable to write excluded addresses export file.");
+                        DB.Logging(LoggingSeverity.error, "[1019] - Unable to write excluded addresses export file.");
                     }
                 }
                 else
                 {
-                    DB.Logging(LoggingSeverity.Info, "[1020] - No excluded addresses to export.");
+                    DB.Logging(LoggingSeverity.information, "[1020] - No excluded addresses to export.");
                 }
             }
         }
@@ -997,7 +997,7 @@ namespace GUI
                 catch (Exception ex)
                 {
                     string message = ex.Message;
-                    DB.Logging(LoggingSeverity.Debug, "[1003] - " + message + ".");
+                    DB.Logging(LoggingSeverity.debug, "[1003] - " + message + ".");
                 }
             }
 
@@ -1060,7 +1060,7 @@ namespace GUI
                 catch (Exception ex)
                 {
                     string message = ex.ToString();
-                    DB.Logging(LoggingSeverity.Debug, "[1004] - " + message + ".");
+                    DB.Logging(LoggingSeverity.debug, "[1004] - " + message + ".");
                 }
             }
 
@@ -1123,7 +1123,7 @@ namespace GUI
                 catch (Exception ex)
                 {
                     string message = ex.ToString();
-                    DB.Logging(LoggingSeverity.Debug, "[1005] - " + message + ".");
+                    DB.Logging(LoggingSeverity.debug, "[1005] - " + message + ".");
                 }
             }
 
@@ -1580,7 +1580,7 @@ namespace GUI
             RefreshExcludedUsersGrid();
             RefreshExcludedAddressesGrid();
 
-            DB.Logging(LoggingSeverity.Info, "[1006] - Configuration saved to database.");
+            DB.Logging(LoggingSeverity.information, "[1006] - Configuration saved to database.");
 
             return true;
         }
@@ -1640,7 +1640,7 @@ namespace GUI
             catch
             {
                 if (WarnServiceStateMessage == true)
-                    DB.Logging(LoggingSeverity.Warning, "[1010] - Unable to determine service state.");
+                    DB.Logging(LoggingSeverity.warning, "[1010] - Unable to determine service state.");
 
                 WarnServiceStateMessage = false;
             }
@@ -1688,8 +1688,8 @@ namespace GUI
                 }
                 catch (Exception ex)
                 {
-                    DB.Logging(LoggingSeverity.Debug, "[1011] - Timeout waiting for service to stop. Unable to automatically determine state: " + ex.Message);
-                    DB.Logging(LoggingSeverity.Warning, "[1011] - Timeout waiting for service to stop. Unable to automatically determine state.");
+                    DB.Logging(LoggingSeverity.debug, "[1011] - Timeout waiting for service to stop. Unable to automatically determine state: " + ex.Message);
+                    DB.Logging(LoggingSeverity.warning, "[1011] - Timeout waiting for service to stop. Unable to automatically determine state.");
                 }                
             }
         }
@@ -1717,8 +1717,8 @@ namespace GUI
                 }
                 catch (Exception ex)
                 {
-                    DB.Logging(LoggingSeverity.Debug,"[1012] - Timeout waiting for service to start.  Unable to automatically determine state: " + ex.Message);
-                    DB.Logging(LoggingSeverity.Warning, "[1012] - Timeout waiting for service to start.  Unable to automatically determine state. ");
+                    DB.Logging(LoggingSeverity.debug,"[1012] - Timeout waiting for service to start.  Unable to automatically determine state: " + ex.Message);
+                    DB.Logging(LoggingSeverity.warning, "[1012] - Timeout waiting for service to start.  Unable to automatically determine state. ");
                 }
             }                       
         }
@@ -1744,7 +1744,7 @@ namespace GUI
             {
                 DB.ClearCache(which);
                 MessageBox.Show("All cache " + which + " data has been removed.", "Cache Cleared", MessageBoxButtons.OK);
-                DB.Logging(LoggingSeverity.Debug, "[1014] - " + which + " cache cleared.");
+                DB.Logging(LoggingSeverity.debug, "[1014] - " + which + " cache cleared.");
             }
         }
 

@@ -8,7 +8,6 @@ namespace QuariLor
 {
     public enum LoggingSeverity
     {
-        warning, information, debug, error,
-        Warning = warning, Information = information, Informational = information, Info = information, Notice = debug, Debug = debug, Error = error, Critical = error
+        warning, information, debug, error
     }
 }

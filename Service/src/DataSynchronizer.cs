@@ -98,11 +98,11 @@ namespace Service
 
             if (ADServerInfo == null) // if we couldn't pull server info (or it got deleted while we were processing)
             {
-                DB.Logging(LoggingSeverity.Error, "[2102] - Unable to poll " + ServerName + " up to date. Server info unavailable.");
+                DB.Logging(LoggingSeverity.error, "[2102] - Unable to poll " + ServerName + " up to date. Server info unavailable.");
                 return; // exit function
             }
 
-            DB.Logging(LoggingSeverity.Information, "[2100] - Polling " + ServerName + " for " + FirstLogToGet.ToString() + " - " + LastLogToGet.ToString());
+            DB.Logging(LoggingSeverity.information, "[2100] - Polling " + ServerName + " for " + FirstLogToGet.ToString() + " - " + LastLogToGet.ToString());
 
             List<SFEventRecord> AllEventProperties = ADPoller.Poll(ServerName, FirstLogToGet, LastLogToGet, LocalLoginIP);
             // An empty slice returns before the map update, storage and forwarding, so sensors
@@ -147,7 +147,7 @@ namespace Service
         {
             string ThisDCIP = ThisDCServer["host"].ToString();
 
-            DB.Logging (LoggingSeverity.Information, "[2101] - Bringing " + ThisDCIP + " up to date.");
+            DB.Logging (LoggingSeverity.information, "[2101] - Bringing " + ThisDCIP + " up to date.");
             
             Hashtable AllADServersCopy = MimeDex.CopyHash(AllADServers);
 
@@ -171,7 +171,7 @@ namespace Service
                     }
                     AllEventPropertys = null;
                 }
-                catch (Exception e) { DB.Logging(LoggingSeverity.Error, "[2101] - Unable to bring " + ThisDCIP + " up to date from " + ADServerInfo["host"] + ": " + e.Message); }
+                catch (Exception e) { DB.Logging(LoggingSeverity.error, "[2101] - Unable to bring " + ThisDCIP + " up to date from " + ADServerInfo["host"] + ": " + e.Message); }
 
                 ADServerInfo = null;
 

@@ -351,7 +351,7 @@ namespace Service
                     }
                     else
                     {
-                        DB.Logging(LoggingSeverity.Warning, "[2327] - Invalid event record (no domain).");
+                        DB.Logging(LoggingSeverity.warning, "[2327] - Invalid event record (no domain).");
                     }
                 }
                 if (ThisEventRecord.TypeToReport == "logoff")
@@ -457,7 +457,7 @@ namespace Service
             Hashtable ADServer = DB.GetADServerInfo(ServerName, true);
             if (ADServer == null)
             {
-                DB.Logging(LoggingSeverity.Error, "[2004] - Unable to poll " + ServerName + ". AD server info unavailable.");
+                DB.Logging(LoggingSeverity.error, "[2004] - Unable to poll " + ServerName + ". AD server info unavailable.");
                 return null;
             }
 
@@ -490,7 +490,7 @@ namespace Service
             }
             catch (Exception eConnect)
             {
-                DB.Logging(LoggingSeverity.Error, "[2001] - Unable to connect to " + ServerName + ": " + eConnect.Message);
+                DB.Logging(LoggingSeverity.error, "[2001] - Unable to connect to " + ServerName + ": " + eConnect.Message);
                 SQLTargetADServerStatus = "unavailable";
                 WMIConnectionOptions = null;
                 WMIConnection = null;
@@ -530,7 +530,7 @@ namespace Service
             {
                 // Records read before the failure are still returned, while the server is recorded
                 // as unavailable.
-                DB.Logging(LoggingSeverity.Error, "[2002] - Error retreiving records from " + ServerName + ": " + eQuery.Message);
+                DB.Logging(LoggingSeverity.error, "[2002] - Error retreiving records from " + ServerName + ": " + eQuery.Message);
                 SQLTargetADServerStatus = "unavailable";
             }
 
@@ -1118,7 +1118,7 @@ namespace Service
             {
                 string ErrorMessage = e.Message;
                 // log it
-                DB.Logging(LoggingSeverity.Error, "[2201] - Report login information from  " + ADServerName + " to  " + ServerAddress + " failed after " + ReportTime.ToString() + ". [" + ErrorMessage + "].");
+                DB.Logging(LoggingSeverity.error, "[2201] - Report login information from  " + ADServerName + " to  " + ServerAddress + " failed after " + ReportTime.ToString() + ". [" + ErrorMessage + "].");
                 // Rethrown so that ReportToAllDCs or ReportToSingleDC can mark the DC unavailable.
                 throw;
             }

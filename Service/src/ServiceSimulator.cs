@@ -44,7 +44,7 @@ namespace Service
 
         public ServiceSimulator()
         {
-            DB.Logging(LoggingSeverity.Informational, "[2300] - " + Properties.Resources.UserAgentTitle + "Service started.");
+            DB.Logging(LoggingSeverity.information, "[2300] - " + Properties.Resources.UserAgentTitle + "Service started.");
             SysSettings = DB.GetSystemSettingsCache();
             DB.InitServerStatuses();
             StartHeartbeatTimer();
@@ -173,7 +173,7 @@ namespace Service
             if (ADServerPollingInterval == "1 minute")  {ADServerMonitorTimer.Interval =  60000;}
             if (ADServerPollingInterval == "5 minutes") {ADServerMonitorTimer.Interval = 300000;}
             if (ADServerPollingInterval == "10 minutes"){ADServerMonitorTimer.Interval = 600000;}
-            DB.Logging(LoggingSeverity.Informational,"[2306] - AD server status monitor initialized - checking every " + ADServerPollingInterval + ".");
+            DB.Logging(LoggingSeverity.information,"[2306] - AD server status monitor initialized - checking every " + ADServerPollingInterval + ".");
             ADServerMonitorTimer.Enabled = true;
 
             if (!ADCheckInProgress) { ThreadPool.QueueUserWorkItem(new WaitCallback(RunADChecker)); }
@@ -258,7 +258,7 @@ namespace Service
                     {
                         // The exception is logged. One failing server only loses its own status
                         // update for this pass.
-                        DB.Logging(LoggingSeverity.Critical, "[2310] - Unable to check " + server + ": " + err.Message);
+                        DB.Logging(LoggingSeverity.error, "[2310] - Unable to check " + server + ": " + err.Message);
                     }
                 }
             }
@@ -290,7 +290,7 @@ namespace Service
             string StartLogoutDetectionThread = SysSettings["WorkstationPollingInterval"].ToString();
             if (StartLogoutDetectionThread == "0 (never poll for logoffs)")
             {
-                DB.Logging(LoggingSeverity.Informational, "[2323] - Logout monitor stopped - user configured.");
+                DB.Logging(LoggingSeverity.information, "[2323] - Logout monitor stopped - user configured.");
                 LogoutDetectorTimer.Enabled = false;
                 return;
             }
@@ -301,7 +301,7 @@ namespace Service
             if (StartLogoutDetectionThread == "30 minutes") { LogoutDetectorTimer.Interval = 1800000; }
             if (StartLogoutDetectionThread == "60 minutes") { LogoutDetectorTimer.Interval = 3600000; }
             LogoutDetectorTimer.Enabled = true;
-            DB.Logging(LoggingSeverity.Informational, "[2311] - Logout monitor started - checking every " + StartLogoutDetectionThread + ".");
+            DB.Logging(LoggingSeverity.information, "[2311] - Logout monitor started - checking every " + StartLogoutDetectionThread + ".");
         }
 
         public static void LogoutChecker(object source, System.Timers.ElapsedEventArgs e)
@@ -525,7 +525,7 @@ namespace Service
             GC.Collect();
             if (Log)
             {
-                DB.Logging(LoggingSeverity.Informational, "[2315] - No longer monitoring " + ADServer + " for login events.");
+                DB.Logging(LoggingSeverity.information, "[2315] - No longer monitoring " + ADServer + " for login events.");
                 DB.UpdateADServerRTStatus(ADServer, "unavailable");
             }
         }
@@ -578,7 +578,7 @@ namespace Service
                 watcher.EventRecordWritten += new EventHandler<EventRecordWrittenEventArgs>(
                     (sender,e) => EventLogEventRead(sender, e, param));
                 watcher.Enabled = true;
-                if (Log) { DB.Logging(LoggingSeverity.Informational, "[2316] - Attached event listener to " + ADServer + "."); }
+                if (Log) { DB.Logging(LoggingSeverity.information, "[2316] - Attached event listener to " + ADServer + "."); }
                 if (Log) { DB.UpdateADServerRTStatus(ADServer, "available"); }
                 
                 queryString = null;
@@ -592,7 +592,7 @@ namespace Service
             }
             catch (System.Exception err)
             {
-                DB.Logging(LoggingSeverity.Critical, "[2317] - Unable to attach event listener to " + ADServer + ". Check firewall settings on AD Server. " + err.Message);
+                DB.Logging(LoggingSeverity.error, "[2317] - Unable to attach event listener to " + ADServer + ". Check firewall settings on AD Server. " + err.Message);
                 DB.UpdateADServerRTStatus(ADServer, "unavailable");
                 Listeners.Remove(ADServer);
                 return;
@@ -609,7 +609,7 @@ namespace Service
             String ADLocalLoginIP = ADServerInfo[2];
             if (Domain == "")
             {
-                DB.Logging(LoggingSeverity.Critical, "[2326] - Error processing event record - No Domain information.");
+                DB.Logging(LoggingSeverity.error, "[2326] - Error processing event record - No Domain information.");
                 return;
             }
 
@@ -621,7 +621,7 @@ namespace Service
             {
                 // If reading the record fails the watcher is rebuilt; this runs on the watcher's
                 // own callback, so the watcher being disposed is the one that delivered the event.
-                DB.Logging(LoggingSeverity.Critical, "[2326] - Error processing event record: " + err.Message + "  - Reattaching Listener.");
+                DB.Logging(LoggingSeverity.error, "[2326] - Error processing event record: " + err.Message + "  - Reattaching Listener.");
                 DetachOneListener(Address);
                 AttachOneListener(Address);
                 return;
@@ -664,7 +664,7 @@ namespace Service
             }
             catch (System.Exception err)
             {
-                DB.Logging(LoggingSeverity.Critical, "[2326] - Error processing event record: " + err.Message);
+                DB.Logging(LoggingSeverity.error, "[2326] - Error processing event record: " + err.Message);
                 return;
             }
             try
@@ -679,7 +679,7 @@ namespace Service
             }
             catch (System.Exception err)
             {
-                DB.Logging(LoggingSeverity.Critical, "[2318] - Unable to update map: " + err.Message);
+                DB.Logging(LoggingSeverity.error, "[2318] - Unable to update map: " + err.Message);
             }           
         }
 
@@ -689,7 +689,7 @@ namespace Service
         //main method
         public static void StartConfigMonitorTimer()
         {
-            DB.Logging(LoggingSeverity.Notice, "[2319] - Start config monitor.");
+            DB.Logging(LoggingSeverity.debug, "[2319] - Start config monitor.");
             System.Timers.Timer checker = new System.Timers.Timer(); 
             checker.Elapsed += new System.Timers.ElapsedEventHandler(ConfigMonitor);
             checker.Interval = 5000;
@@ -705,7 +705,7 @@ namespace Service
             }
             catch
             {
-                DB.Logging(LoggingSeverity.Critical, "[2327] - Unable to read configuration state.");
+                DB.Logging(LoggingSeverity.error, "[2327] - Unable to read configuration state.");
             }
             // Any value other than "1", including the "0" default kept after a failed read, leaves
             // the configuration as it is.
@@ -734,7 +734,7 @@ namespace Service
             Process currentProc = Process.GetCurrentProcess();
             // "High" maps to AboveNormal rather than High, and any other value runs at Normal.
             currentProc.PriorityClass = (UserAgentServicePriority == "High" ? ProcessPriorityClass.AboveNormal : ProcessPriorityClass.Normal);
-            DB.Logging(LoggingSeverity.Notice, "Service running at " + UserAgentServicePriority + " priority", 3);
+            DB.Logging(LoggingSeverity.debug, "Service running at " + UserAgentServicePriority + " priority", 3);
         }
 
         //send out a heartbeat from each local address to each destination Zenderia DC so they know the agent is alive
@@ -811,7 +811,7 @@ namespace Service
                         conn.Close();
                         conn.Dispose();
                         
-                        DB.Logging(LoggingSeverity.Informational, "[2320] - Reported heartbeat from " + Addrs + " to " + DCHost + ".");
+                        DB.Logging(LoggingSeverity.information, "[2320] - Reported heartbeat from " + Addrs + " to " + DCHost + ".");
                         Addrs = null;
                         delim = null;
                         DCHost = null;
@@ -821,7 +821,7 @@ namespace Service
                     }
                     catch (System.Exception err)
                     {
-                        DB.Logging(LoggingSeverity.Critical, "[2321] - Unable to report heartbeat to " + DCHost + ". - " + err.Message);
+                        DB.Logging(LoggingSeverity.error, "[2321] - Unable to report heartbeat to " + DCHost + ". - " + err.Message);
                         // Any failure, including a failed insert after the connection opened,
                         // marks the DC unavailable; in that case the connection is closed here.
                         DB.UpdateZenderiaDC(DCHost,0,"unavailable");
@@ -830,7 +830,7 @@ namespace Service
                     DCHost = null;
                 }
             }
-            catch (System.Exception err) { DB.Logging(LoggingSeverity.Critical, "[2321] - " + err.Message)  ; }
+            catch (System.Exception err) { DB.Logging(LoggingSeverity.error, "[2321] - " + err.Message)  ; }
             UniqueName = null;
         }
 
@@ -896,7 +896,7 @@ namespace Service
             endHandleCount   = proc.HandleCount.ToString();
             proc.Dispose();
             
-            DB.Logging(LoggingSeverity.Notice, "Memory Cleanup " + startWorkingSetStr + " [" + startHandleCount + "] / " + endWorkingSetStr + " [" + endHandleCount + "]", 3);
+            DB.Logging(LoggingSeverity.debug, "Memory Cleanup " + startWorkingSetStr + " [" + startHandleCount + "] / " + endWorkingSetStr + " [" + endHandleCount + "]", 3);
         }
         //End of Monitors ---------------------------------------------------------------------
         public static void DebugLogging(string Message, int MessageLevel)
@@ -905,7 +905,7 @@ namespace Service
             // is the most important and 3 the most verbose.
             if (ApplicationDebugLogLevel >= MessageLevel)
             {
-                DB.Logging(LoggingSeverity.Notice, Message);
+                DB.Logging(LoggingSeverity.debug, Message);
             }
         }
     }
