@@ -287,7 +287,7 @@ namespace Security.Tests
                     Call(form, "RefreshADServerGrid");
                     Call(form, "StyleADServerGrid", null, null);
                     Assert.Equal(Color.LightGray, BackColor(form, "ADServerGrid", Select(form, "ADServerGrid", host)));
-                    DB.UpsertADServer(host, "available");
+                    DB.UpdateADServerStatus(host, "available");
                     DB.UpdateADServerRTStatus(host, "available");
                     Call(form, "RefreshADServerGrid");
                     Call(form, "StyleADServerGrid", null, null);

@@ -121,8 +121,8 @@ namespace QuariLor
         {
             // decrypt the password
             password = DorriMex.Decrypt3DES(password, passwordIVBytes);
-            // set up a connection result
-            string con = "";
+            // the caption of the host's operating system
+            string caption = "";
             try
             {
                 // set up a default connection
@@ -145,21 +145,21 @@ namespace QuariLor
                 foreach (ManagementObject mgmtObj in searcher.Get())
                 {
                     // Only the last returned object's Caption is kept.
-                    con = mgmtObj["Caption"].ToString();
+                    caption = mgmtObj["Caption"].ToString();
                 }
 
                 string desOS = "";
                 // Later checks overwrite earlier ones. Unmatched versions return status "0" with
                 // an empty name.
-                if (con.IndexOf("2003") > -1)
+                if (caption.IndexOf("2003") > -1)
                 {
                     desOS = "WinServer2003";
                 }
-                if (con.IndexOf("2008") > -1)
+                if (caption.IndexOf("2008") > -1)
                 {
                     desOS = "WinServer2008";
                 }
-                if (con.IndexOf("2012") > -1)
+                if (caption.IndexOf("2012") > -1)
                 {
                     desOS = "WinServer2012";
                 }

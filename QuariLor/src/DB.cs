@@ -117,10 +117,10 @@ namespace QuariLor
             }
 
             // JIT the encryption function.
-            string parasite;
+            string discardedIV;
             // Runs the 3DES path once during start-up so the first real encryption does not pay
             // the first-call cost. The output is discarded.
-            DorriMex.Encrypt3DES("TacoTime", out parasite);
+            DorriMex.Encrypt3DES("TacoTime", out discardedIV);
         }
 
         /// <summary>
@@ -306,7 +306,7 @@ namespace QuariLor
             // below runs on Con.
             if (Con.State != ConnectionState.Open)
                 Con.Open();
-            var SysSettings = new Hashtable();
+            var settings = new Hashtable();
 
             var stat = "";
             var SQL = "SELECT setting, value FROM settings";
@@ -327,7 +327,7 @@ namespace QuariLor
                     {
                         // Hashtable.Add throws on a duplicate key, but setting is the primary key,
                         // so each key appears only once.
-                        SysSettings.Add(results.GetString(0), val);
+                        settings.Add(results.GetString(0), val);
                     }
                 }
             }
@@ -342,7 +342,7 @@ namespace QuariLor
                 }
             }
 
-            return SysSettings;
+            return settings;
         }
 
         /// <summary>
@@ -486,7 +486,7 @@ namespace QuariLor
             {
                 results.ReadFirst();
                 Count = results.GetInt32(0);
-                Exists = Count > 0 ? true : false;
+                Exists = Count > 0;
             }
             if (results != null)
             {
@@ -643,7 +643,7 @@ namespace QuariLor
         /// of columns zenderia_dcs has once password and password_iv_bytes exist, so fewer columns
         /// means the two password columns are missing. Query failure or no rows gives false.
         /// </summary>
-        public static bool checkIfColmnDCPasswordExits(string countQuery)
+        public static bool checkIfDCPasswordColumnsExist(string countQuery)
         {
             bool RetVal = false;
             var Stat = "";
@@ -659,9 +659,8 @@ namespace QuariLor
             {
                 results.ReadFirst();
                 var count = results.GetInt32(0);
-                bool isDCPasswordAvaialable = count <
-                                              6 ? false : true;
-                if (isDCPasswordAvaialable)
+                bool isDCPasswordAvailable = count >= 6;
+                if (isDCPasswordAvailable)
                     RetVal = true;
             }
 
@@ -682,11 +681,11 @@ namespace QuariLor
         /// True only when both the saved and pending DC tables reach the six-column count. UpdateDB
         /// then skips the ALTER statements, which would fail on columns that already exist.
         /// </summary>
-        public static bool checkIfDCPasswordColmAlreadyExists()
+        public static bool checkIfDCPasswordColumnsAlreadyExist()
         {
-            string zendeRiaDCsCountQuery = "SELECT count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'zenderia_dcs' ";
-            string pendingZendeRiaDCsCountQuery = @"SELECT count(*) FROM   INFORMATION_SCHEMA.COLUMNS WHERE  TABLE_NAME = 'pending_zenderia_dcs'";
-            if (checkIfColmnDCPasswordExits(zendeRiaDCsCountQuery) && checkIfColmnDCPasswordExits(pendingZendeRiaDCsCountQuery))
+            string zenderiaDCsCountQuery = "SELECT count(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = 'zenderia_dcs' ";
+            string pendingZenderiaDCsCountQuery = @"SELECT count(*) FROM   INFORMATION_SCHEMA.COLUMNS WHERE  TABLE_NAME = 'pending_zenderia_dcs'";
+            if (checkIfDCPasswordColumnsExist(zenderiaDCsCountQuery) && checkIfDCPasswordColumnsExist(pendingZenderiaDCsCountQuery))
                 return true;
 
             return false;
@@ -697,7 +696,7 @@ namespace QuariLor
         /// An empty status is stored as "unknown". When the pending update fails, the saved table
         /// is left untouched.
         /// </summary>
-        public static void UpsertADServer(string HostName, string ServerStatus)
+        public static void UpdateADServerStatus(string HostName, string ServerStatus)
         {
             string Stat = "";
             var SQL = "";
@@ -728,7 +727,7 @@ namespace QuariLor
         }
 
         /// <summary>
-        /// Same order and rules as UpsertADServer(host, status), but for rt_status.
+        /// Same order and rules as UpdateADServerStatus, but for rt_status.
         /// </summary>
         public static void UpdateADServerRTStatus(string HostName, string RTStatus)
         {
@@ -772,7 +771,7 @@ namespace QuariLor
             if (OriginalName == "")
             {
                 SQL = "INSERT INTO pending_active_directory_servers (host, server_status, rt_status, domain, username, password, password_iv_bytes, real_time, os, local_login_ip)"
-                        + " VALUES ('" + PrepForSql(NewName) + "','pending','pending','" + PrepForSql(NewDomainName) + "','" + PrepForSql(NewUsername) + "','" + PrepForSql(NewPassword) + "','" + PrepForSql(passwordIVBytesBase64) + "','" + RTval.ToString() + "','" + PrepForSql(newOS) + "', " +
+                        + " VALUES ('" + PrepForSql(NewName) + "','pending','pending','" + PrepForSql(NewDomainName) + "','" + PrepForSql(NewUsername) + "','" + PrepForSql(NewPassword) + "','" + PrepForSql(passwordIVBytesBase64) + "','" + RTval + "','" + PrepForSql(newOS) + "', " +
                         "'" + PrepForSql(LocalLoginIP) + "')";
             }
             else
@@ -783,7 +782,7 @@ namespace QuariLor
                         "username='" + PrepForSql(NewUsername) + "', " +
                         "password='" + PrepForSql(NewPassword) + "', " +
                         "password_iv_bytes='" + PrepForSql(passwordIVBytesBase64) + "', " +
-                        "real_time='" + RTval.ToString() + "', " +
+                        "real_time='" + RTval + "', " +
                         "os='" + PrepForSql(newOS) + "', " +
                         "local_login_ip='" + PrepForSql(LocalLoginIP) + "' " +
                         "WHERE host='" + PrepForSql(OriginalName) + "'";
@@ -885,7 +884,7 @@ namespace QuariLor
             {
                 results.ReadFirst();
                 Count = results.GetInt32(0);
-                Exists = Count > 0 ? true : false;
+                Exists = Count > 0;
             }
             if (results != null)
             {
@@ -1386,10 +1385,10 @@ namespace QuariLor
             // The severity is stored as its legacy string. Filters elsewhere compare against the
             // literal 'debug'.
             string SevString = QuariLor.Logging.LoggingSeverityToLegacyString(Severity);
-            var SQL2 = "INSERT INTO agent_log (time, severity, message) VALUES ('" + DateTime.Now.ToString(usDate) + "','" + SevString + "','" + PrepForSql(Message) + "')";
+            var SQL = "INSERT INTO agent_log (time, severity, message) VALUES ('" + DateTime.Now.ToString(usDate) + "','" + SevString + "','" + PrepForSql(Message) + "')";
             try
             {
-                DB.ExecuteNonQuery(SQL2, ref Stat);
+                DB.ExecuteNonQuery(SQL, ref Stat);
             }
             catch
             {
@@ -1833,7 +1832,7 @@ namespace QuariLor
                 Stat = "";
                 
                 //Before schema update check if these columns already exists
-                bool isColumnExistsAlready = checkIfDCPasswordColmAlreadyExists();
+                bool isColumnExistsAlready = checkIfDCPasswordColumnsAlreadyExist();
                 if (!isColumnExistsAlready)
                 {
                     DB.ExecuteNonQuery("ALTER TABLE zenderia_dcs ADD COLUMN [password] nvarchar(255) NULL, password_iv_bytes nchar(12) NULL", ref Stat);
@@ -1919,16 +1918,16 @@ namespace QuariLor
                             Hashtable adServerData = currentADServer.Value as Hashtable;
 
                             var encryptedPassword = (string)adServerData["password"];
-                            var encryptedPassword_previousEncryptionMethod =
+                            var plainPassword =
                                 DorriMex.LegacyDecrypt3DES( encryptedPassword );
 
                             string encryptInitializationVector;
-                            string encryptedPassword_newEncryptionMethod =
-                                DorriMex.Encrypt3DES( encryptedPassword_previousEncryptionMethod, out encryptInitializationVector );
+                            string reencryptedPassword =
+                                DorriMex.Encrypt3DES( plainPassword, out encryptInitializationVector );
 
                             string sqlUpdate =
                                 "UPDATE active_directory_servers set password='" +
-                                DB.PrepForSql( encryptedPassword_newEncryptionMethod ) +
+                                DB.PrepForSql( reencryptedPassword ) +
                                 "', password_iv_bytes='" + encryptInitializationVector + "' WHERE host='" +
                                 DB.PrepForSql( (string)adServerData["host"] ) + "'";
                             // Stat is not reset between rows, so after one failure every later row

@@ -43,9 +43,9 @@ namespace QuariLor
                     return true;
                 }
             }
-            catch (Exception ex2)// if an unexpected error occured while getting the encryption key. i.e. no read-write priviledges for the file
+            catch (Exception ex)// if an unexpected error occured while getting the encryption key. i.e. no read-write priviledges for the file
             {
-                DB.Logging(LoggingSeverity.error, String.Format("[0102] - An error occured while fetching encryption bytes from '{0}': {1}.", CalculateCryptBytesFilePath(), ex2.Message));
+                DB.Logging(LoggingSeverity.error, String.Format("[0102] - An error occured while fetching encryption bytes from '{0}': {1}.", CalculateCryptBytesFilePath(), ex.Message));
             }
             return false;
         }

@@ -35,10 +35,10 @@ namespace QuariLor
             System.Net.IPHostEntry HostEntry = System.Net.Dns.GetHostEntry(HostName);
             if ((HostEntry.AddressList.Length > 0))
             {
-                System.Net.IPAddress[] _with1 = HostEntry.AddressList;
-                for (int i = 0; i <= _with1.Length - 1; i++)
+                System.Net.IPAddress[] addresses = HostEntry.AddressList;
+                for (int i = 0; i <= addresses.Length - 1; i++)
                 {
-                    IPlist.Add(_with1[i].ToString());
+                    IPlist.Add(addresses[i].ToString());
                 }
             }
             return IPlist;
@@ -51,9 +51,9 @@ namespace QuariLor
         public static void LogToAppLog(string Message, LoggingSeverity EventType)
         {
             short eventID = 0;
-            short preEventID = 0;
+            short category = 0;
             string eventSourceName = global::QuariLor.Properties.Resources.EventSourceName;
-            string stringPos;
+            string tagText;
 
             //create an event source name if it doesn't yet exist
             if (EventLog.SourceExists(eventSourceName) == false)
@@ -68,13 +68,13 @@ namespace QuariLor
             {
                 // Takes up to four characters after the first "["; a message such as "[12]" that
                 // ends sooner gives "12]", which falls back to ID 0 below.
-                stringPos = Message.Substring(Message.IndexOf("[") + 1, Math.Min(4, Message.Length - Message.IndexOf("[") - 1));
+                tagText = Message.Substring(Message.IndexOf("[") + 1, Math.Min(4, Message.Length - Message.IndexOf("[") - 1));
                 try
                 {
                     // "[2014]" gives event ID 2014 and category 2. Non-numeric text falls back to
                     // ID 0, and the category stays 0 because the second conversion never runs.
-                    eventID = Convert.ToInt16(stringPos);
-                    preEventID = Convert.ToInt16(stringPos.Substring(0, 1));
+                    eventID = Convert.ToInt16(tagText);
+                    category = Convert.ToInt16(tagText.Substring(0, 1));
                 }
                 catch
                 {
@@ -87,13 +87,13 @@ namespace QuariLor
                 case LoggingSeverity.warning:
                     // Entries are written under the fixed source "User Agent", not under the
                     // resource name checked above.
-                    EventLog.WriteEntry("User Agent", Message, EventLogEntryType.Warning, eventID, Convert.ToInt16(preEventID));
+                    EventLog.WriteEntry("User Agent", Message, EventLogEntryType.Warning, eventID, category);
                     break;
                 case LoggingSeverity.information:
-                    EventLog.WriteEntry("User Agent", Message, EventLogEntryType.Information, eventID, Convert.ToInt16(preEventID));
+                    EventLog.WriteEntry("User Agent", Message, EventLogEntryType.Information, eventID, category);
                     break;
                 case LoggingSeverity.error:
-                    EventLog.WriteEntry("User Agent", Message, EventLogEntryType.Error, eventID, Convert.ToInt16(preEventID));
+                    EventLog.WriteEntry("User Agent", Message, EventLogEntryType.Error, eventID, category);
                     break;
                 case LoggingSeverity.debug:
                 default:
@@ -109,8 +109,8 @@ namespace QuariLor
         /// </summary>
         public static DateTime UnixTimeToDateTime(long SourceTime)
         {
-            DateTime MYEPOCH = new DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
-            DateTime UnixTimeStampInDateTime = MYEPOCH.AddSeconds(SourceTime);
+            DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
+            DateTime UnixTimeStampInDateTime = unixEpoch.AddSeconds(SourceTime);
             return UnixTimeStampInDateTime;
         }
 
@@ -118,9 +118,9 @@ namespace QuariLor
         {
             // Unspecified kinds are treated as local time before conversion.
             SourceTime = TimeZoneInfo.ConvertTimeToUtc(SourceTime);
-            DateTime MYEPOCH = new DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
+            DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
             // The cast to long truncates fractions.
-            long secondsSinceEpoch = (long)(SourceTime - MYEPOCH).TotalSeconds;
+            long secondsSinceEpoch = (long)(SourceTime - unixEpoch).TotalSeconds;
             return secondsSinceEpoch;
         }
 
@@ -137,9 +137,8 @@ namespace QuariLor
                 // check for that value instead of catching.
                 return System.Management.ManagementDateTimeConverter.ToDateTime(SourceTime);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string x = e.ToString();
             }
             return new DateTime(1000);
         }
@@ -201,13 +200,12 @@ namespace QuariLor
         public static string PHPSerialize(System.Collections.Hashtable InObj)
         {
             string OutStr = "";
-            int jj = 0;
+            int entryCount = 0;
             string CheckDataType = "";
             string StrType;
 
             foreach (System.Collections.DictionaryEntry de in InObj)
             {
-                string xxx = de.Key.ToString();
                 StrType = de.Value.GetType().ToString();
                 // Values other than integers are written as strings of their text.
                 CheckDataType = "s";
@@ -237,14 +235,14 @@ namespace QuariLor
                 {
                     OutStr += "i:" + de.Value.ToString() + ";";
                 }
-                jj += 1;
+                entryCount += 1;
                 StrType = null;
                 CheckDataType = null;
             }
-            if (jj > 0)
+            if (entryCount > 0)
             {
                 // An empty table returns an empty string instead of "a:0:{}".
-                OutStr = "a:" + jj.ToString() + ":{" + OutStr + "}";
+                OutStr = "a:" + entryCount.ToString() + ":{" + OutStr + "}";
             }
             return OutStr;
         }
@@ -314,19 +312,17 @@ namespace QuariLor
             string separator = "";
             const string default_token = ":::::::";
 
-            int z = 0;
+            int colonCount = 0;
             for (int i = 0; i < Param.Length; i++)
             {
                 if (Param[i] == ':')
                 {
-                    z += 1;
+                    colonCount += 1;
                 }
             }
             // An address with c colons is missing 9-c colons to reach eight groups. "1::2" has 3
             // colons, so "::" becomes ":::::::" trimmed to 6 characters, leading to 8 groups.
-            z = 9 - z; // 8 + 1
-
-            string default_token_trimmed = default_token.Substring(0, z); // 8 + 1
+            string default_token_trimmed = default_token.Substring(0, 9 - colonCount); // 8 + 1
             Param = Param.Replace("::", default_token_trimmed);
 
             string[] param_token = Param.Split(':');
@@ -359,10 +355,10 @@ namespace QuariLor
         public static string EncodeTo64UTF8(string Input)
         {
             // Encodes the string as UTF-16 and then converts it to UTF-8.
-            Encoding ascii = Encoding.Unicode;
+            Encoding utf16 = Encoding.Unicode;
             Encoding utf8 = Encoding.UTF8;
-            byte[] ascii_bytes = ascii.GetBytes(Input);
-            byte[] utf8_bytes = Encoding.Convert(ascii, utf8, ascii_bytes);
+            byte[] utf16Bytes = utf16.GetBytes(Input);
+            byte[] utf8_bytes = Encoding.Convert(utf16, utf8, utf16Bytes);
 
             StringBuilder r = new StringBuilder();
             foreach (byte b in utf8_bytes)
@@ -370,9 +366,9 @@ namespace QuariLor
                 // Format "X2" pads to two digits, so bytes below 0x10 keep the output splittable.
                 r.Append(b.ToString("X2"));
             }
-            ascii = null;
+            utf16 = null;
             utf8 = null;
-            ascii_bytes = null;
+            utf16Bytes = null;
             utf8_bytes = null;
             return r.ToString();
         }

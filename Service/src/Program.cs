@@ -494,7 +494,7 @@ namespace Service
                 SQLTargetADServerStatus = "unavailable";
                 WMIConnectionOptions = null;
                 WMIConnection = null;
-                // Returning here skips UpsertADServer and UpdateADLastPolled, so a failed
+                // Returning here skips UpdateADServerStatus and UpdateADLastPolled, so a failed
                 // connection is only logged. Callers get null here and when server info is
                 // missing, but an empty list when nothing matched.
                 return null;
@@ -535,7 +535,7 @@ namespace Service
             }
 
 
-            DB.UpsertADServer(ServerName, SQLTargetADServerStatus);
+            DB.UpdateADServerStatus(ServerName, SQLTargetADServerStatus);
 
             WMIConnectionOptions = null;
             WMIConnection = null;

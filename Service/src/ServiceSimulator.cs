@@ -250,7 +250,7 @@ namespace Service
 
                         ADServer["server_status"] = status;
                         UpdatedADServers[Address] = ADServer;
-                        DB.UpsertADServer(Address, status);
+                        DB.UpdateADServerStatus(Address, status);
                         DB.UpdateADLastPolled(Address);
                         ADServer = null;
                     }
