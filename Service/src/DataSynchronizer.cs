@@ -104,17 +104,17 @@ namespace Service
 
             DB.Logging(LoggingSeverity.information, "[2100] - Polling " + ServerName + " for " + FirstLogToGet.ToString() + " - " + LastLogToGet.ToString());
 
-            List<SFEventRecord> AllEventProperties = ADPoller.Poll(ServerName, FirstLogToGet, LastLogToGet, LocalLoginIP);
+            List<SFEventRecord> EventRecords = ADPoller.Poll(ServerName, FirstLogToGet, LastLogToGet, LocalLoginIP);
             // An empty slice returns before the map update, storage and forwarding, so sensors
             // receive nothing for that minute.
-            if (AllEventProperties.Count == 0) { return; }
+            if (EventRecords.Count == 0) { return; }
 
             // update the IP map based on new events
             // do it before creating the new table, to allow user mappings to shine thru!
-            CurrentIPMap.UpdateFromEventRecords(AllEventProperties, ADServerInfo["domain"].ToString());
+            CurrentIPMap.UpdateFromEventRecords(EventRecords, ADServerInfo["domain"].ToString());
             
             // just add everything to the db, and the db will look out for duplicates
-            EventRecordHandler.Persist(ServerName, AllEventProperties);
+            EventRecordHandler.Persist(ServerName, EventRecords);
             
             // get all the SF server info
             Hashtable ZenderiaServers = MimeDex.CopyHash(DB.GetAllZenderiaDCs()); // make sure to get a copy - we'll free up the main one, and potentially modify one of ours
@@ -129,13 +129,13 @@ namespace Service
                 // slice without reaching later sensors, and the exception propagates to the
                 // caller.
                 int data_format = Convert.ToInt16(ThisZenderiaServer["data_format"].ToString());
-                DCReporter.ReportToSingleDC(ThisZenderiaServer, ADServerInfo["host"].ToString(), ADServerInfo["domain"].ToString(), AllEventProperties, data_format, AgentName);
+                DCReporter.ReportToSingleDC(ThisZenderiaServer, ADServerInfo["host"].ToString(), ADServerInfo["domain"].ToString(), EventRecords, data_format, AgentName);
                 
                 ThisZenderiaServer = null;
             }
 
             ADServerInfo = null;
-            AllEventProperties = null;
+            EventRecords = null;
             ZenderiaServers = null;
         }
 
@@ -161,15 +161,15 @@ namespace Service
                     // get beginning of interval for this source for this dc
                     DateTime FirstEventDateTime = DB.GetBeginningOfReportInterval(ADServerInfo["host"].ToString(), ThisDCIP);
                     // get records for the ad source and send them to the sf server
-                    List<SFEventRecord> AllEventPropertys = DB.GetEventRecords(ADServerInfo["host"].ToString(), FirstEventDateTime, DateTime.Now);
+                    List<SFEventRecord> EventRecords = DB.GetEventRecords(ADServerInfo["host"].ToString(), FirstEventDateTime, DateTime.Now);
                     // send the events to the DC
-                    if (AllEventPropertys.Count > 0) // in case something is wrong with db or it just got cleared
+                    if (EventRecords.Count > 0) // in case something is wrong with db or it just got cleared
                     {
                         // DataFormat is converted per server inside the try, so a non-numeric
                         // value fails (and logs) every server rather than stopping the loop.
-                        DCReporter.ReportToSingleDC(ThisDCServer, ADServerInfo["host"].ToString(), ADServerInfo["domain"].ToString(), AllEventPropertys, Convert.ToInt16(DataFormat), AgentName);
+                        DCReporter.ReportToSingleDC(ThisDCServer, ADServerInfo["host"].ToString(), ADServerInfo["domain"].ToString(), EventRecords, Convert.ToInt16(DataFormat), AgentName);
                     }
-                    AllEventPropertys = null;
+                    EventRecords = null;
                 }
                 catch (Exception e) { DB.Logging(LoggingSeverity.error, "[2101] - Unable to bring " + ThisDCIP + " up to date from " + ADServerInfo["host"] + ": " + e.Message); }
 

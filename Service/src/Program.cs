@@ -367,12 +367,8 @@ namespace Service
         /// </summary>
         public bool ContainsMappedAddress(string Address)
         {
-            bool ContainsMap = false;
-
             // The address must be in the stored form, with v6 addresses expanded.
-            ContainsMap = UserAddressMappingTable.ContainsKey(Address);
-
-            return ContainsMap;
+            return UserAddressMappingTable.ContainsKey(Address);
         }
 
     }
@@ -520,7 +516,7 @@ namespace Service
 
                     SFEventRecord ThisEventRecord = EventRecordHandler.ParseWMIRecord(MimeDex.WMITimeToDateTime(TimeGenerated), EventCode, Message, ServerName, LocalLoginIP);
 					// Records are kept only when at least one address field is non-empty.
-					if (ThisEventRecord != null && ThisEventRecord.AddressV4 != null && ThisEventRecord.AddressV6 != null && ThisEventRecord.AddressV4.ToString() + ThisEventRecord.AddressV6.ToString() != "") FoundRecords.Add(ThisEventRecord);
+					if (ThisEventRecord != null && ThisEventRecord.AddressV4 != null && ThisEventRecord.AddressV6 != null && ThisEventRecord.AddressV4 + ThisEventRecord.AddressV6 != "") FoundRecords.Add(ThisEventRecord);
                 }
 
                 Searcher.Dispose();
@@ -706,10 +702,10 @@ namespace Service
             Hashtable ExistingEntries = null;
 
             // CodeBase is "file:///C:/dir/A.exe" on Windows and "file:///dir/A.exe" elsewhere, where the path keeps its leading "/".
-            string CurrentWorkingDirectory = Assembly.GetExecutingAssembly().GetName().CodeBase.Replace("file:///", Path.DirectorySeparatorChar == '/' ? "/" : "");
-            CurrentWorkingDirectory = CurrentWorkingDirectory.Substring(0, CurrentWorkingDirectory.LastIndexOf("/") + 1);
+            string ExecutableDirectory = Assembly.GetExecutingAssembly().GetName().CodeBase.Replace("file:///", Path.DirectorySeparatorChar == '/' ? "/" : "");
+            ExecutableDirectory = ExecutableDirectory.Substring(0, ExecutableDirectory.LastIndexOf("/") + 1);
 
-            string FileName = CurrentWorkingDirectory + "tracked_" + which + ".csv";
+            string FileName = ExecutableDirectory + "tracked_" + which + ".csv";
             
             // bail if there is no tracking file
             if (!File.Exists(FileName))
@@ -774,14 +770,14 @@ namespace Service
                     continue;
                 }
                 // check the status
-                string DCCheck = ConnectionTester.GetDCStatus(
+                string DataFormat = ConnectionTester.GetDCStatus(
                     ServerAddress
                     , ThisServerInfo["password"].ToString()
                     , ThisServerInfo["password_iv_bytes"].ToString()
                     ).ToString();
 
                 // if it's not working
-                if (DCCheck == "0")
+                if (DataFormat == "0")
                 {
                     // mark the DC as "unavailable"                    
                     DB.UpdateZenderiaDC(ServerAddress, 0, "unavailable");
@@ -793,8 +789,8 @@ namespace Service
                     // and is stored and passed on as such. On failure only the database row
                     // changes, so DCStatus keeps its previous value.
                     DCStatus[ServerAddress] = "available";
-                    DB.UpdateZenderiaDC(ServerAddress, Convert.ToInt16(DCCheck), "available");
-                    DataSynchronizer.BringZenderiaDCUpToDate(ThisServerInfo, DCCheck, AllADServers, AgentName);
+                    DB.UpdateZenderiaDC(ServerAddress, Convert.ToInt16(DataFormat), "available");
+                    DataSynchronizer.BringZenderiaDCUpToDate(ThisServerInfo, DataFormat, AllADServers, AgentName);
                 }
             }
         }
@@ -810,7 +806,7 @@ namespace Service
             
             // get the list of all Zenderia DCs to report to... careful to clone this object so we aren't
             // maintaining locks!
-            Hashtable AllZenderiaDCs = MimeDex.Clone((Hashtable)DB.GetAllZenderiaDCs());
+            Hashtable AllZenderiaDCs = MimeDex.Clone(DB.GetAllZenderiaDCs());
 
             // Every host must already be in DCStatus, normally put there by CheckDCStatuses. A
             // missing key gives null, and the status check below then throws outside the try.
@@ -857,21 +853,21 @@ namespace Service
         /// <summary>
         /// Reports to a given Zenderia DC using the master MySQL connection.  This should only be called once per DC at a time.
         /// </summary>
-        /// <param name="ThisServerinfo">The connection information of the DC</param>
+        /// <param name="ThisServerInfo">The connection information of the DC</param>
         /// <param name="ADServerName">The AD server that the updates came from</param>
         /// <param name="Domain">The domain of the reported users</param>
         /// <param name="EventRecords">The event records to report</param>
         /// <param name="Format">The data format the DC expects</param>
         /// <param name="AgentName">The name of the reporting agent</param>
-        public static void ReportToSingleDC(Hashtable ThisServerinfo, string ADServerName, string Domain, List<SFEventRecord> EventRecords, int Format, string AgentName)
+        public static void ReportToSingleDC(Hashtable ThisServerInfo, string ADServerName, string Domain, List<SFEventRecord> EventRecords, int Format, string AgentName)
         {
             // get the server address because it's fairly common
-            string ServerAddress = ThisServerinfo["host"].ToString();
+            string ServerAddress = ThisServerInfo["host"].ToString();
 
             // legacy support
             try
             {
-                ReportToSingleDC_Internal(ThisServerinfo, ADServerName, Domain, EventRecords, Format, AgentName);
+                ReportToSingleDC_Internal(ThisServerInfo, ADServerName, Domain, EventRecords, Format, AgentName);
             }
             catch (Exception)
             {
@@ -968,10 +964,10 @@ namespace Service
                 foreach (SFEventRecord ThisEventRecord in EventRecords)
                 {
                     // tabulate data
-                    DateTime reportTime = ThisEventRecord.ReportTime;
+                    DateTime EventTime = ThisEventRecord.ReportTime;
                     // unixTime and numAddressV4 are numbers and go into the SQL text directly.
                     // Every string value is bound as a parameter instead.
-                    long unixTime = MimeDex.DateTimeToUnixTime(reportTime);
+                    long unixTime = MimeDex.DateTimeToUnixTime(EventTime);
                     string Username = ThisEventRecord.Account;
                     uint numAddressV4 = MimeDex.INET_ATON(ThisEventRecord.AddressV4);
                     string strAddressV4 = ThisEventRecord.AddressV4;
@@ -999,7 +995,7 @@ namespace Service
                             if ((TrackedAddresses != null && (TrackedAddresses.ContainsKey(strAddressV4) || TrackedAddresses.ContainsKey(strAddressV6))) || (!ExcludedAddresses.ContainsKey(strAddressV4) && !ExcludedAddresses.ContainsKey(strAddressV6)))
                             {
                                 // this is actually written every time...
-                                if (ReportTime == DefaultDateTime || reportTime > ReportTime) ReportTime = reportTime;
+                                if (ReportTime == DefaultDateTime || EventTime > ReportTime) ReportTime = EventTime;
 
                                 // extend the query with this event "row"
                                 string ParamPrefix = "@r" + RowIndex + "_";
@@ -1126,7 +1122,6 @@ namespace Service
             {
                 // Disposing the connection also closes it if a flush threw between Open and Close.
                 cnn.Dispose();
-                MySQLCommand.Dispose();
                 MySQLCommand.Dispose();
             }
         }

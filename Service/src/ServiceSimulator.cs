@@ -94,21 +94,21 @@ namespace Service
                 String hostName = System.Net.Dns.GetHostName();
                 System.Net.IPHostEntry myIPs = System.Net.Dns.GetHostEntry(hostName);
                 System.Net.IPAddress[] allIPs = myIPs.AddressList;
-                bool LocalHasv4 = false;
-                bool LocalHasv6 = false;
+                bool FoundV4 = false;
+                bool FoundV6 = false;
                 for (int i = 0; i < allIPs.Length; i++)
                 {
                     if (MimeDex.IPAddressIsV6(allIPs[i].ToString()))
                     {
-                        LocalHasv6 = true;
+                        FoundV6 = true;
                     }
                     else
                     {
-                        LocalHasv4 = true;
+                        FoundV4 = true;
                     }
                 }
-                LocalHasV4 = LocalHasv4;
-                LocalHasV6 = LocalHasv6;
+                LocalHasV4 = FoundV4;
+                LocalHasV6 = FoundV6;
 
                 // Clearing StaleData last means a reload that throws partway leaves it at "1", so
                 // ConfigMonitor tries again.
@@ -287,21 +287,21 @@ namespace Service
         {
             // Only the listed strings change the interval; any other value keeps the previous one
             // and still enables the timer.
-            string StartLogoutDetectionThread = SysSettings["WorkstationPollingInterval"].ToString();
-            if (StartLogoutDetectionThread == "0 (never poll for logoffs)")
+            string WorkstationPollingInterval = SysSettings["WorkstationPollingInterval"].ToString();
+            if (WorkstationPollingInterval == "0 (never poll for logoffs)")
             {
                 DB.Logging(LoggingSeverity.information, "[2323] - Logout monitor stopped - user configured.");
                 LogoutDetectorTimer.Enabled = false;
                 return;
             }
-            if (StartLogoutDetectionThread == "1 minute") { LogoutDetectorTimer.Interval = 60000; }
-            if (StartLogoutDetectionThread == "5 minutes") { LogoutDetectorTimer.Interval = 300000; }
-            if (StartLogoutDetectionThread == "10 minutes") { LogoutDetectorTimer.Interval = 600000; }
-            if (StartLogoutDetectionThread == "15 minutes") { LogoutDetectorTimer.Interval = 900000; }
-            if (StartLogoutDetectionThread == "30 minutes") { LogoutDetectorTimer.Interval = 1800000; }
-            if (StartLogoutDetectionThread == "60 minutes") { LogoutDetectorTimer.Interval = 3600000; }
+            if (WorkstationPollingInterval == "1 minute") { LogoutDetectorTimer.Interval = 60000; }
+            if (WorkstationPollingInterval == "5 minutes") { LogoutDetectorTimer.Interval = 300000; }
+            if (WorkstationPollingInterval == "10 minutes") { LogoutDetectorTimer.Interval = 600000; }
+            if (WorkstationPollingInterval == "15 minutes") { LogoutDetectorTimer.Interval = 900000; }
+            if (WorkstationPollingInterval == "30 minutes") { LogoutDetectorTimer.Interval = 1800000; }
+            if (WorkstationPollingInterval == "60 minutes") { LogoutDetectorTimer.Interval = 3600000; }
             LogoutDetectorTimer.Enabled = true;
-            DB.Logging(LoggingSeverity.information, "[2311] - Logout monitor started - checking every " + StartLogoutDetectionThread + ".");
+            DB.Logging(LoggingSeverity.information, "[2311] - Logout monitor started - checking every " + WorkstationPollingInterval + ".");
         }
 
         public static void LogoutChecker(object source, System.Timers.ElapsedEventArgs e)
@@ -382,7 +382,7 @@ namespace Service
                 // than throwing, so the query failure has to be told apart from an empty result
                 // here; an empty list means nobody is at the console and falls through to a
                 // logoff.
-                if (LoggedInUsers.Count != 0 && LoggedInUsers.ToArray()[0] == "ERROR") 
+                if (LoggedInUsers.Count != 0 && LoggedInUsers[0] == "ERROR") 
                 {
                     logType = (TrackedUser ? 1 : 3);
                     DebugLogging("[0000] - Checking " + Address + " for user " + fullyQualifiedName + " Failed. Does " + DomainAuthUser + " have permission to see all processes on " + Address, logType);
@@ -407,7 +407,7 @@ namespace Service
                     // user is recorded.
                     if (LoggedInUsers != null && LoggedInUsers.Count == 1)
                     {
-                        String UserName = LoggedInUsers.ToArray()[0];
+                        String UserName = LoggedInUsers[0];
                         //Remove the leftover @Domain if present so that we persist a nice userid with no garbage on it
                         UserName = UserName.Substring(0, UserName.IndexOf('@'));
                         RecordsGenerated.Add(new SFEventRecord(DateTime.Now, UserName, AddressV4, AddressV6, "interactive"));
@@ -432,11 +432,11 @@ namespace Service
 
         //returns a List of users logged in
         //or a list of 1 (i.e [0]) which containts "ERROR" and [1] which is the Exception.ToString()
-        public static List<String> GetLoggedInUsers(string system, string domain, string DomainAuthUser, string DomainAuthPassword, string DomainAuthPasswordIVBytes)
+        public static List<String> GetLoggedInUsers(string address, string domain, string DomainAuthUser, string DomainAuthPassword, string DomainAuthPasswordIVBytes)
         {
-            return GetLoggedInUsers(system, domain, DomainAuthUser, DomainAuthPassword, DomainAuthPasswordIVBytes, false);
+            return GetLoggedInUsers(address, domain, DomainAuthUser, DomainAuthPassword, DomainAuthPasswordIVBytes, false);
         }
-        public static List<String> GetLoggedInUsers(string system, string domain, string DomainAuthUser, string DomainAuthPassword, string DomainAuthPasswordIVBytes, bool fullError)
+        public static List<String> GetLoggedInUsers(string address, string domain, string DomainAuthUser, string DomainAuthPassword, string DomainAuthPasswordIVBytes, bool fullError)
         {
             List<String> retval = new List<string>();
             try
@@ -449,7 +449,7 @@ namespace Service
                 // the whole logout pass, which runs the workstations one after another.
                 opt.Timeout = new TimeSpan(0, 0, 2);
 
-                ManagementScope scope = new ManagementScope("\\\\" + system + "\\root\\CIMV2", opt);
+                ManagementScope scope = new ManagementScope("\\\\" + address + "\\root\\CIMV2", opt);
                 // The owner of explorer.exe is used as the interactive user; a machine with no
                 // explorer.exe process gives an empty list, which the caller treats as a logoff.
                 ObjectQuery      query                  = new ObjectQuery("select * from Win32_Process where name = 'explorer.exe'");
@@ -465,14 +465,13 @@ namespace Service
                     Int32 returnVal = Convert.ToInt32(obj.InvokeMethod("GetOwner", (object[])OwnerInfo));
                     if (returnVal == 0)
                     {
-                        retval.Add(OwnerInfo[0].ToString().ToLower() + "@" + domain);
+                        retval.Add(OwnerInfo[0].ToLower() + "@" + domain);
                     }
                 }
             }
             catch (System.Exception err)
             {
-                err.ToString();
-                DebugLogging("[2325] - Unable to determine user @ " + system + ". Check network and firewall settings.", 3);
+                DebugLogging("[2325] - Unable to determine user @ " + address + ". Check network and firewall settings.", 3);
                 retval.Add("ERROR");
                 if (fullError) { retval.Add(err.ToString()); }
                 return retval;
