@@ -37,7 +37,7 @@ namespace GUI {
             this.ADServerOKButton = new System.Windows.Forms.Button();
             this.ServerNameToolTip = new System.Windows.Forms.ToolTip(this.components);
             this.Domain = new System.Windows.Forms.TextBox();
-            this.AuthorizecdUserToolTip = new System.Windows.Forms.ToolTip(this.components);
+            this.AuthorizedUserToolTip = new System.Windows.Forms.ToolTip(this.components);
             this.PasswordToolTip = new System.Windows.Forms.ToolTip(this.components);
             this.label1 = new System.Windows.Forms.Label();
             this.RealTime = new System.Windows.Forms.CheckBox();
@@ -80,7 +80,7 @@ namespace GUI {
             // 
             resources.ApplyResources(this.AuthUser, "AuthUser");
             this.AuthUser.Name = "AuthUser";
-            this.AuthorizecdUserToolTip.SetToolTip(this.AuthUser, resources.GetString("AuthUser.ToolTip"));
+            this.AuthorizedUserToolTip.SetToolTip(this.AuthUser, resources.GetString("AuthUser.ToolTip"));
             // 
             // ServerName
             // 
@@ -182,7 +182,7 @@ namespace GUI {
         private System.Windows.Forms.Button ADServerCancelButton;
         private System.Windows.Forms.Button ADServerOKButton;
         private System.Windows.Forms.ToolTip PasswordToolTip;
-        private System.Windows.Forms.ToolTip AuthorizecdUserToolTip;
+        private System.Windows.Forms.ToolTip AuthorizedUserToolTip;
         private System.Windows.Forms.ToolTip ServerNameToolTip;
         private Label label1;
         private TextBox Domain;
@@ -325,34 +325,34 @@ namespace GUI {
             string NewName = ServerName.Text.ToLower();
             string NewDomain = Domain.Text;
             bool NewRealTime = RealTime.Checked;
-            bool requiredFieldsFilled = false;
-            bool textSaved = false;
+            bool hasInvalidInput = false;
+            bool anyFieldChanged = false;
 
             if (NewUser != originalUserName)
             {
-                textSaved = true;
+                anyFieldChanged = true;
             }
             if (NewDomain != originalDomain)
             {
-                textSaved = true;
+                anyFieldChanged = true;
             }
             if (NewPassword != originalPassword)
             {
-                textSaved = true;
+                anyFieldChanged = true;
             }
             if (NewName != originalName)
             {
-                textSaved = true;
+                anyFieldChanged = true;
             }
             if (NewRealTime != originalRealTime)
             {
-                textSaved = true;
+                anyFieldChanged = true;
             }
             if (LocalLoginIP.Text != originalLocalLoginIP)
             {
-                textSaved = true;
+                anyFieldChanged = true;
             }
-            if (!textSaved)
+            if (!anyFieldChanged)
             {
                 Close();
                 return;
@@ -368,7 +368,7 @@ namespace GUI {
             if (NewName == "" || !MimeDex.ValidServerName(NewName))
             {
                 ServerName.BackColor = Color.Pink;
-                requiredFieldsFilled = true;
+                hasInvalidInput = true;
             }
             else
             {
@@ -376,14 +376,14 @@ namespace GUI {
             }
             if (LocalLoginIP.Text == "<select>")
             {
-                requiredFieldsFilled = true;
+                hasInvalidInput = true;
             }
             if (NewName != "localhost" && NewName != "127.0.0.1")
             {
                 if (NewUser == "")
                 {
                     AuthUser.BackColor = Color.Pink;
-                    requiredFieldsFilled = true;
+                    hasInvalidInput = true;
                 }
                 else
                 {
@@ -392,14 +392,14 @@ namespace GUI {
                 if (NewPassword == "")
                 {
                     Password.BackColor = Color.Pink;
-                    requiredFieldsFilled = true;
+                    hasInvalidInput = true;
                 }
                 else
                 {
                     Password.BackColor = Color.White;
                 }
             }
-            if (requiredFieldsFilled)
+            if (hasInvalidInput)
             {
                 ADServerErrorText.Text = "Some of the information entered is invalid.";
                 ADServerErrorText.Visible = true;

@@ -164,7 +164,7 @@ namespace GUI
 
             // Newlines are stripped because the build resource can end with a line break, which
             // would otherwise appear in the label.
-            versionLabel.Text += "2.5 build " + Properties.Resources.BUILD.ToString().Replace("\n", "").Replace("\r", "");
+            versionLabel.Text += "2.5 build " + Properties.Resources.BUILD.Replace("\n", "").Replace("\r", "");
 
             // Equal minimum and maximum sizes pin the window to 800 by 415.
             this.MaximumSize = new Size(800, 415);
@@ -184,22 +184,22 @@ namespace GUI
             DB.InitServerStatuses();
             DB.InitShadowTables();
 
-            // Step up the timer used to refresh the AD Server grid when it is on display
+            // Set up the timer used to refresh the AD Server grid when it is on display
             ADServerGridRefreshTimer.Interval = 3000;
             ADServerGridRefreshTimer.Tick += new EventHandler(RefreshADServerGrid);
             ADServerGridRefreshTimer.Enabled = false;
 
-            // Step up the timer used to refresh the Zenderia DC grid when it is on display
+            // Set up the timer used to refresh the Zenderia DC grid when it is on display
             ZenderiaDCGridRefreshTimer.Interval = 3000;
             ZenderiaDCGridRefreshTimer.Tick += new EventHandler(RefreshZenderiaDCGrid);
             ZenderiaDCGridRefreshTimer.Enabled = false;
 
-            // Step up the timer used to refresh the Log grid when it is on display
+            // Set up the timer used to refresh the Log grid when it is on display
             LogGridRefreshTimer.Interval = 3000;
             LogGridRefreshTimer.Tick += new EventHandler(CheckRefreshLogGrid);
             LogGridRefreshTimer.Enabled = false;
 
-            // Step up the timer used to refresh service status
+            // Set up the timer used to refresh service status
             ServiceStatusRefreshTimer.Interval = 1000;
             ServiceStatusRefreshTimer.Tick += new EventHandler(CheckService);
             // Service status is the only timer that runs on every tab. The grid timers are
@@ -222,7 +222,7 @@ namespace GUI
 
         private void ClearEventLog_Click(object sender, EventArgs e)
         {
-            if (MessageBox.Show("Are you sure you want to clear the message log?", "Save Changes", MessageBoxButtons.OKCancel).ToString() == "OK")
+            if (MessageBox.Show("Are you sure you want to clear the message log?", "Save Changes", MessageBoxButtons.OKCancel) == DialogResult.OK)
             {
                 DB.ClearMessageLog(false);
             }
@@ -461,10 +461,10 @@ namespace GUI
 
             if (openFileDialog1.FileName != "")
             {
-                if (MessageBox.Show("Are you sure you wish to replace the current excluded users list with the contents of " + openFileDialog1.FileName + "?", "Confirm Import", MessageBoxButtons.OKCancel).ToString() == "OK")
+                if (MessageBox.Show("Are you sure you wish to replace the current excluded users list with the contents of " + openFileDialog1.FileName + "?", "Confirm Import", MessageBoxButtons.OKCancel) == DialogResult.OK)
                 {
                     // Read lines from file and manipulate exclude hash
-                    string[] imported_lines = File.ReadAllLines(openFileDialog1.FileName.ToString());
+                    string[] imported_lines = File.ReadAllLines(openFileDialog1.FileName);
 
                     // The limit counts raw lines, blank ones included, and is checked before any
                     // parsing, so an over-long file is rejected without touching the list.
@@ -589,7 +589,7 @@ namespace GUI
                     try
                     {
                          // The buffer is written as UTF-8 bytes without a byte-order mark.
-                         File.WriteAllBytes(saveFileDialog1.FileName, ASCIIEncoding.UTF8.GetBytes(buffer));
+                         File.WriteAllBytes(saveFileDialog1.FileName, Encoding.UTF8.GetBytes(buffer));
                          DB.Logging(LoggingSeverity.information, "[1015] - Excluded users exported.");
                     }
                     catch
@@ -618,10 +618,10 @@ namespace GUI
 
                 if (openFileDialog1.FileName != "")
                 {
-                    if (MessageBox.Show("Are you sure you wish to replace the current excluded addresses list with the contents of " + openFileDialog1.FileName + "?", "Confirm Import", MessageBoxButtons.OKCancel).ToString() == "OK")
+                    if (MessageBox.Show("Are you sure you wish to replace the current excluded addresses list with the contents of " + openFileDialog1.FileName + "?", "Confirm Import", MessageBoxButtons.OKCancel) == DialogResult.OK)
                     {
                         // Read lines from file and manipulate the import hash
-                        string[] imported_lines = File.ReadAllLines(openFileDialog1.FileName.ToString());
+                        string[] imported_lines = File.ReadAllLines(openFileDialog1.FileName);
 
                         // Same rule as for users: the raw line count is checked against the
                         // 100-address limit before parsing.
@@ -738,7 +738,7 @@ namespace GUI
                     string line;
                     for (int i = 0; i < excluded_addresses.Count; i++)
                     {
-                        string temp = (string)excluded_addresses[i];
+                        string temp = excluded_addresses[i];
                         line = "";
                         // Each address is quoted on its own line, which is the form import expects
                         // before it strips the first and last character.
@@ -749,7 +749,7 @@ namespace GUI
                     // Write out the file
                     try
                     {
-                        File.WriteAllBytes(saveFileDialog1.FileName, ASCIIEncoding.UTF8.GetBytes(buffer));
+                        File.WriteAllBytes(saveFileDialog1.FileName, Encoding.UTF8.GetBytes(buffer));
                         DB.Logging(LoggingSeverity.information, "[1018] - Excluded addresses exported.");
                     }
                     catch
@@ -808,9 +808,8 @@ namespace GUI
 
         public void EditADServer(object sender, EventArgs e)
         {
-            // ADServerGrid_HostColumn is 0, so this reads the first selected row. With MultiSelect
-            // off there is at most one. With no selection it throws.
-            string host = ADServerGrid.SelectedRows[ADServerGrid_HostColumn].Cells[ADServerGrid_HostColumn].Value.ToString();
+            // With MultiSelect off there is at most one selected row. With no selection it throws.
+            string host = ADServerGrid.SelectedRows[0].Cells[ADServerGrid_HostColumn].Value.ToString();
 
             Hashtable ad_server_info = DB.GetADServerInfo(host, true);
             if (ad_server_info == null)
@@ -853,8 +852,8 @@ namespace GUI
             {
                 // Throws when no row is selected. The catch below turns that into the "No server
                 // selected" message.
-                string host = ADServerGrid.SelectedRows[ADServerGrid_HostColumn].Cells[ADServerGrid_HostColumn].Value.ToString().ToLower();
-                if (MessageBox.Show("Are you sure you want to remove " + host + " from the list of Active Directory Servers?", "Confirm Delete", MessageBoxButtons.OKCancel).ToString() == "OK")
+                string host = ADServerGrid.SelectedRows[0].Cells[ADServerGrid_HostColumn].Value.ToString().ToLower();
+                if (MessageBox.Show("Are you sure you want to remove " + host + " from the list of Active Directory Servers?", "Confirm Delete", MessageBoxButtons.OKCancel) == DialogResult.OK)
                 {
                     // The change is flagged before the removal, so the flag is set even if the
                     // removal itself throws.
@@ -886,7 +885,7 @@ namespace GUI
                 // reported by the catch.
                 string host = ZenderiaDCGrid.SelectedRows[0].Cells[0].Value.ToString().ToLower();
                 string confirmationText = string.Format(Properties.Resources.ConfirmWantToRemoveDCFormatString, host);
-                if (MessageBox.Show(confirmationText, "Confirm Delete", MessageBoxButtons.OKCancel).ToString() == "OK")
+                if (MessageBox.Show(confirmationText, "Confirm Delete", MessageBoxButtons.OKCancel) == DialogResult.OK)
                 {
                     DB.RemoveZenderiaDC(host);
                     DB.Logging(String.Format(Properties.Resources.RemovedDCLoggingFormatString, host));
@@ -931,12 +930,12 @@ namespace GUI
 
                     // A row with no host leaves every status empty and RealTime false, so it falls
                     // to the white default below.
-                    if (ADServerGrid.Rows[row].Cells[0].Value != null)
+                    if (ADServerGrid.Rows[row].Cells[ADServerGrid_HostColumn].Value != null)
                     {
-                        string host = ADServerGrid.Rows[row].Cells[0].Value.ToString().ToLower().Trim();
-                        ADStatus = ADServerGrid.Rows[row].Cells[1].Value.ToString().ToLower().Trim();
-                        ADStatusRealTime = ADServerGrid.Rows[row].Cells[3].Value.ToString().ToLower().Trim();
-                        RealTime = Convert.ToBoolean(ADServerGrid.Rows[row].Cells[5].Value);
+                        string host = ADServerGrid.Rows[row].Cells[ADServerGrid_HostColumn].Value.ToString().ToLower().Trim();
+                        ADStatus = ADServerGrid.Rows[row].Cells[ADServerGrid_PollingStatusColumn].Value.ToString().ToLower().Trim();
+                        ADStatusRealTime = ADServerGrid.Rows[row].Cells[ADServerGrid_RealtimeStatusColumn].Value.ToString().ToLower().Trim();
+                        RealTime = Convert.ToBoolean(ADServerGrid.Rows[row].Cells[ADServerGrid_RealtimeCheckboxColumn].Value);
                     }
 
                     if (RealTime)
@@ -1007,7 +1006,7 @@ namespace GUI
             ADServerGrid.MultiSelect = false;
             // Adding is disabled once more than four servers are counted, which caps the list at
             // five.
-            btnAddAD.Enabled = ((numADServersAdded > 4) ? false : true);
+            btnAddAD.Enabled = (numADServersAdded <= 4);
         }
 
         /// <summary>
@@ -1132,7 +1131,7 @@ namespace GUI
             ZenderiaDCGrid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             ZenderiaDCGrid.MultiSelect = false;
             // Same cap as for AD servers: at most five entries.
-            btnAddDC.Enabled = ((numDCsAdded > 4) ? false : true);
+            btnAddDC.Enabled = (numDCsAdded <= 4);
         }
 
         private void RefreshExcludedAddressesGrid()
@@ -1168,9 +1167,8 @@ namespace GUI
                 // With no selection this throws and the index stays -1, so no row is reselected.
                 SelectedRowIndex = ADServerGrid.SelectedRows[0].Index;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string not_used = ex.Message; ;
             }
 
             // Do Refresh
@@ -1181,9 +1179,8 @@ namespace GUI
                 // is reselected.
                 ADServerGrid.ClearSelection();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string not_used = ex.Message;
             }
 
             // Handle selected host - if any
@@ -1387,8 +1384,7 @@ namespace GUI
 
         private void UserAgent_FormClosed(object sender, FormClosedEventArgs e)
         {
-            // Despite its name, this is wired to FormClosing through the overload below. The
-            // FormClosedEventArgs version has no wiring shown here.
+            // Not wired: the form's FormClosing event goes to UserAgent_FormClosing.
             verifyFormClose();
         }
 
@@ -1410,7 +1406,7 @@ namespace GUI
                 string Message = "Would you like to save changes before closing?";
                 string Title = "Save Changes";
 
-                if (MessageBox.Show(Message, Title, MessageBoxButtons.YesNo).ToString().ToUpper() == "YES")
+                if (MessageBox.Show(Message, Title, MessageBoxButtons.YesNo) == DialogResult.Yes)
                 {
                     // A failed save returns before disposing, so the form stays open for the user
                     // to correct the input.
@@ -1502,8 +1498,8 @@ namespace GUI
             {
                 // Uses the same lower-cased "user@domain" key as cell validation, so a save cannot
                 // get past a duplicate that slipped through editing.
-                string z = ExcludedUsersGrid.Rows[i].Cells[0].EditedFormattedValue.ToString().ToLower() + "@" + ExcludedUsersGrid.Rows[i].Cells[1].EditedFormattedValue.ToString().ToLower();
-                if (usernames.ContainsKey(z))
+                string userKey = ExcludedUsersGrid.Rows[i].Cells[0].EditedFormattedValue.ToString().ToLower() + "@" + ExcludedUsersGrid.Rows[i].Cells[1].EditedFormattedValue.ToString().ToLower();
+                if (usernames.ContainsKey(userKey))
                 {
                     MessageBox.Show("Changes not saved. Duplicate username exists in excluded users.");
                     ExcludedUsersGrid.Rows[i].ErrorText = "Duplicate username.";
@@ -1514,7 +1510,7 @@ namespace GUI
                 }
                 else
                 {
-                    usernames.Add(z, "");
+                    usernames.Add(userKey, "");
                 }
             }
 
@@ -1537,7 +1533,7 @@ namespace GUI
             ApplicationPath = ApplicationPath.Substring(0, ApplicationPath.LastIndexOf(@"/") + 1);
             DB.SaveSetting("ApplicationPath", ApplicationPath);
 
-            // Excluded user updates - the grids are already validated and de-duped via constraints in the VALUES CORE
+            // Excluded user updates - the grids are already validated and de-duped via constraints in the database
             try
             {
                 // Users are saved before addresses. A failure in either is reported and the save
@@ -1632,7 +1628,7 @@ namespace GUI
             {
                 // Only Running counts as running. Start-pending, stop-pending and paused all show
                 // as stopped.
-                ServiceRunning = ((ServiceObj.Status == ServiceControllerStatus.Running) ? true : false);
+                ServiceRunning = (ServiceObj.Status == ServiceControllerStatus.Running);
                 // A successful query re-arms the warning, so each run of failures is logged once
                 // rather than every second.
                 WarnServiceStateMessage = true;
@@ -1740,7 +1736,7 @@ namespace GUI
         private void Clear(string which)
         {
             // The data is cleared only after OK, and it cannot be recovered.
-            if (MessageBox.Show("Are you sure you want to permanently remove this data?", "Confirm cache clear", MessageBoxButtons.OKCancel).ToString() == "OK")
+            if (MessageBox.Show("Are you sure you want to permanently remove this data?", "Confirm cache clear", MessageBoxButtons.OKCancel) == DialogResult.OK)
             {
                 DB.ClearCache(which);
                 MessageBox.Show("All cache " + which + " data has been removed.", "Cache Cleared", MessageBoxButtons.OK);
@@ -1768,7 +1764,7 @@ namespace GUI
             FlagChanged(sender, e);
         }
 
-        private void UserAgent_FormClosed(object sender, FormClosingEventArgs e)
+        private void UserAgent_FormClosing(object sender, FormClosingEventArgs e)
         {
             verifyFormClose();
             // A failed save leaves the form undisposed: it stays open.
@@ -2812,7 +2808,7 @@ namespace GUI
             this.Controls.Add(this.Options);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
             this.Name = "UserAgent";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.UserAgent_FormClosed);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.UserAgent_FormClosing);
             this.Options.ResumeLayout(false);
             this.GeneralOptionsPanel.ResumeLayout(false);
             this.GeneralOptionsPanel.PerformLayout();
