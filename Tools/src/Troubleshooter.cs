@@ -285,10 +285,10 @@ namespace Tools
             ActualUserInfo.Text = "";
 
             // get values in form
-            string hostname = WorkstationName.Text.ToString().Trim();
-            string domain = WorkstationDomain.Text.ToString().Trim();
-            string username = WorkstationUsername.Text.ToString().Trim();
-            string password = WorkstationPassword.Text.ToString().Trim();
+            string hostname = WorkstationName.Text.Trim();
+            string domain = WorkstationDomain.Text.Trim();
+            string username = WorkstationUsername.Text.Trim();
+            string password = WorkstationPassword.Text.Trim();
 
             // check of unknown hostname
             if (!KnownHost(hostname)) {
@@ -343,7 +343,7 @@ namespace Tools
                     scope.Connect();
 
                     string query = "select * from Win32_Process where name = 'explorer.exe'   ";
-                    ObjectQuery objectQuery = new ObjectQuery(@query);
+                    ObjectQuery objectQuery = new ObjectQuery(query);
 
                     ManagementObjectSearcher objectSearcher = new ManagementObjectSearcher(scope, objectQuery);
                     ActualUserInfo.Text += "Connect to workstation successful!\r\n";
@@ -544,10 +544,10 @@ namespace Tools
             ADServerConnectInfo.Text = "";
 
             // get values in form
-            string ServerName = ADServerName.Text.ToString().Trim().ToLower();
-            string username = ADServerUsername.Text.ToString().Trim().ToLower();
-            string password = ADServerPassword.Text.ToString().Trim();
-            string domain = ADServerDomain.Text.ToString().Trim().ToLower();
+            string ServerName = ADServerName.Text.Trim().ToLower();
+            string username = ADServerUsername.Text.Trim().ToLower();
+            string password = ADServerPassword.Text.Trim();
+            string domain = ADServerDomain.Text.Trim().ToLower();
 
             // check of unknown hostname
             if (!KnownHost(ServerName)) {
@@ -563,7 +563,6 @@ namespace Tools
             }
 
             // try connection
-            string serviceRunningPwd = password;
             try
             {
                 var options = new ConnectionOptions();
@@ -582,8 +581,6 @@ namespace Tools
 
                options.Timeout = new TimeSpan(0, 0, 2);
                
-                var path = @"\\" + ServerName + "\\root\\CIMV2";
-
                 var connScope = new ManagementScope(@"\\" + ServerName + "\\root\\CIMV2", options);
                 connScope.Connect();
                 options = null;
@@ -617,14 +614,13 @@ namespace Tools
                 }
 
             // find out the OS level before attempting to create a real-time listener, since it will fail on 2003
-            string[] WMISuccess = { "1", "" }; 
-            WMISuccess = GetRemoteOperatingSystem(ServerName, username, password, domain);
-            if (WMISuccess[0] == "1")
+            string[] osResult = GetRemoteOperatingSystem(ServerName, username, password, domain);
+            if (osResult[0] == "1")
             {
-                ADServerConnectInfo.Text += "Unable to determine AD Server's OS. - " + WMISuccess[1] + "\n";
+                ADServerConnectInfo.Text += "Unable to determine AD Server's OS. - " + osResult[1] + "\n";
                 return;
             }
-            else if (WMISuccess[1] == "WinServer2003")
+            else if (osResult[1] == "WinServer2003")
             {
                 ADServerConnectInfo.Text += "Real Time reporting not supported for Windows Server 2003\n";
                 return;
@@ -636,14 +632,14 @@ namespace Tools
                 // this runs on all systems 2008, 2008R2, 2012
                 string xQuery = @"*[System[EventID=672 or EventID=4768 or EventID=528 or EventID=540 or EventID=4624]]";
 
-                var ServerPassword = toSecureString(serviceRunningPwd);
+                var ServerPassword = toSecureString(password);
                 EventLogWatcher logListen = null;
 
                 logListen = new EventLogWatcher(new EventLogQuery("Security", PathType.LogName, xQuery)
                 {
                     Session = new EventLogSession(ServerName, domain, username, ServerPassword, SessionAuthentication.Default)
                 });
-                logListen.EventRecordWritten += (sender2, e2) => DummyCallback(sender2, e2, ServerName);
+                logListen.EventRecordWritten += (sender2, e2) => RealTimeEventReceived(sender2, e2, ServerName);
                 logListen.Enabled = true;
 
                 ADServerConnectInfo.Text += "\r\nListener Successfully Attached. ";
@@ -666,19 +662,19 @@ namespace Tools
 
         }
 
-        private void DummyCallback(object obj, EventRecordWrittenEventArgs arg, string ADServer)
+        private void RealTimeEventReceived(object obj, EventRecordWrittenEventArgs arg, string ADServer)
         {
             // The watcher calls back on a thread of its own: the text box is updated on the window's.
             if (this.InvokeRequired)
             {
-                this.BeginInvoke(new MethodInvoker(() => DummyCallback(obj, arg, ADServer)));
+                this.BeginInvoke(new MethodInvoker(() => RealTimeEventReceived(obj, arg, ADServer)));
                 return;
             }
             ADServerConnectInfo.Text += "Real-time event received from " + ADServer + ".";
             if (!Listeners.ContainsKey(ADServer)) { return; }
-            // Remove the event handler that triggers DummyCallback
+            // Remove the event handler that triggers RealTimeEventReceived
             var logListen = (EventLogWatcher)Listeners[ADServer];
-            logListen.EventRecordWritten -= (sender2, e2) => DummyCallback(sender2, e2, ADServer);
+            logListen.EventRecordWritten -= (sender2, e2) => RealTimeEventReceived(sender2, e2, ADServer);
             // Turn off the event viewer listener
             logListen.Enabled = false;
             // And get rid of the EventLogWatcher.
@@ -694,7 +690,7 @@ namespace Tools
         // method to test the connection to the SF DC
         private void testDCConnection(bool isTestConnClickAction) {
             // get hostname
-            string host = ZenderiaDCName.Text.ToString().Trim();
+            string host = ZenderiaDCName.Text.Trim();
 
             // clear output box
             DCConnectInfo.Text = "Testing connection to " + host + "\r\n";
@@ -719,7 +715,7 @@ namespace Tools
             // falls back to the default password string.
             if (isTestConnClickAction)
             {
-                var currPwdFromUser = ZendeRiaDCPassword.Text.ToString().Trim();
+                var currPwdFromUser = ZendeRiaDCPassword.Text.Trim();
                 password = string.IsNullOrEmpty(currPwdFromUser) ? "DEFAULT_DC_PASSWORD_PLACEHOLDER" : currPwdFromUser;
             }
             else
@@ -1001,8 +997,7 @@ namespace Tools
                 } else {
                     MessageBox.Show("No map to export.");
                 }
-            } catch (Exception ex) {
-                ex.ToString();
+            } catch (Exception) {
                 RS = null;
             } finally {
                 if (SQLCECommand != null) {
