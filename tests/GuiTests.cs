@@ -199,7 +199,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void G1_SettingsAreLoadedChangedMarkedUnsavedAndSaved()
+        public void SettingsAreLoadedChangedMarkedUnsavedAndSaved()
         {
             Window(form =>
             {
@@ -254,7 +254,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void G2_AnADServerIsCheckedAddedColouredByStatusEditedAndRemoved()
+        public void AnADServerIsCheckedAddedColouredByStatusEditedAndRemoved()
         {
             string host = "127.0.0.77", error = null;
             Agent.Host(host, "Secret1", "");
@@ -331,7 +331,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void G3_DCsAreProbedForTheirFormatAddedUnlessUnreachableAndRemoved()
+        public void DCsAreProbedForTheirFormatAddedUnlessUnreachableAndRemoved()
         {
             Window(form =>
             {
@@ -366,7 +366,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void G4_ExcludedUsersAreImportedSavedAndExportedAsImported()
+        public void ExcludedUsersAreImportedSavedAndExportedAsImported()
         {
             string import = TempFile("\"g4_amy\",\"g4corp\"\r\n\"G4_Ben\",\"g4corp\"\r\n"), export = TempFile(null);
             try
@@ -423,7 +423,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void G5_ExcludedAddressesAreImportedWithV6ExpandedSavedAndExportedAsImported()
+        public void ExcludedAddressesAreImportedWithV6ExpandedSavedAndExportedAsImported()
         {
             string import = TempFile("\"10.45.0.1\"\r\n\"fd00::45\"\r\n"), export = TempFile(null), v6 = "FD00:0000:0000:0000:0000:0000:0000:0045";
             try
@@ -477,7 +477,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void G6_LogsShowNewestFirstFlagNewEventsShowDebugAndAreExportedAndCleared()
+        public void LogsShowNewestFirstFlagNewEventsShowDebugAndAreExportedAndCleared()
         {
             string stamp = Guid.NewGuid().ToString("N").Substring(0, 8), export = TempFile(null);
             DB.Logging(LoggingSeverity.information, "g6 first " + stamp);
@@ -523,7 +523,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void G7_MaintenanceClearsTheMappingEventAndStateCachesAndMarksTheMapStale()
+        public void MaintenanceClearsTheMappingEventAndStateCachesAndMarksTheMapStale()
         {
             DB.UpdatePersistentUserMap("g7user", "CORP", "10.47.0.1", DateTime.Now);
             DB.PersistEventRecords("g7-ad", new List<SFEventRecord> { new SFEventRecord(DateTime.Now, "g7user", "10.47.0.1", "", "login") });
@@ -544,7 +544,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void G9_SavePublishesThePendingTablesAndTheAgentStartedInDebugModeReloads()
+        public void SavePublishesThePendingTablesAndTheAgentStartedInDebugModeReloads()
         {
             // A saved AD server, so that the agent has one to bring DCs up to date from.
             Agent.ADServer("127.0.0.79", "CORP", false, "");
@@ -586,7 +586,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void G8_TheServiceIsStartedUnderMonoServiceAndStoppedAndItsStateShown()
+        public void TheServiceIsStartedUnderMonoServiceAndStoppedAndItsStateShown()
         {
             string lockFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AgentService.lock");
             Func<object, string> state = form => (bool)Get(Get(form, "ServiceRunningLabel"), "Visible") + "|" + (bool)Get(Get(form, "StartService"), "Enabled");

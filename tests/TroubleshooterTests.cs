@@ -50,7 +50,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void T1_AWorkstationShowsPingTheOwnersOfExplorerAndTheMappedUser()
+        public void AWorkstationShowsPingTheOwnersOfExplorerAndTheMappedUser()
         {
             Agent.Host("127.0.0.3", "Secret1", "<Process Name=\"explorer.exe\" Owner=\"t1owner\" Domain=\"CORP\" /><Process Name=\"svchost.exe\" Owner=\"SYSTEM\" />");
             DB.UpdatePersistentUserMap("t1mapped", "CORP", "127.0.0.3", DateTime.Now);
@@ -85,7 +85,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void T2_AnADServerDoubleClickedConnectsReadsItsOSAndItsListenerReportsANewEvent()
+        public void AnADServerDoubleClickedConnectsReadsItsOSAndItsListenerReportsANewEvent()
         {
             string server = "127.0.0.4";
             Agent.Host(server, "Secret1", "");
@@ -143,7 +143,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void T3_EachDCDoubleClickedOrWithATypedPasswordShowsItsReportFormat()
+        public void EachDCDoubleClickedOrWithATypedPasswordShowsItsReportFormat()
         {
             // Both DCs as the service tests save them: the format-1 one without a password, so the
             // Troubleshooter sends its own built-in one.
@@ -162,7 +162,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void T4_TheMapIsExportedForV4OnlyV6OnlyAndBoth()
+        public void TheMapIsExportedForV4OnlyV6OnlyAndBoth()
         {
             DB.UpdatePersistentUserMap("t4four", "CORP", "10.77.4.1", DateTime.Now);
             DB.UpdatePersistentUserMap("t4six", "CORP", "fd77::4:1", DateTime.Now);
@@ -204,7 +204,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void T5_TheSettingsTabShowsTheSettingsTableAndRefillsIt()
+        public void TheSettingsTabShowsTheSettingsTableAndRefillsIt()
         {
             Troubleshooter form = Open();
             DataTable settings = ((ZenderiaUserAgentDataSet)Get(form, "zenderiaUserAgentDataSet")).settings;
@@ -226,7 +226,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void T6_ASelectShowsItsRows()
+        public void ASelectShowsItsRows()
         {
             Troubleshooter form = Open();
             Enter(form, "SQLText", "SELECT setting, value FROM settings WHERE setting = 'DBSchemaRevision'");
