@@ -384,7 +384,7 @@ namespace GUI
             // EditedFormattedValue is read because the cell being validated has not yet committed
             // its value.
             string username = ExcludedUsersGrid.Rows[e.RowIndex].Cells[0].EditedFormattedValue.ToString();
-            string addywho = username + "@" + ExcludedUsersGrid.Rows[e.RowIndex].Cells[1].EditedFormattedValue.ToString();
+            string editedUser = username + "@" + ExcludedUsersGrid.Rows[e.RowIndex].Cells[1].EditedFormattedValue.ToString();
 
             if (username == "")
             {
@@ -408,7 +408,7 @@ namespace GUI
                 // duplicates.
                 string excludedUser = ExcludedUsersGrid.Rows[i].Cells[0].EditedFormattedValue.ToString() + "@" + ExcludedUsersGrid.Rows[i].Cells[1].EditedFormattedValue.ToString();
 
-                if (excludedUser.ToLower() == addywho.ToLower())
+                if (excludedUser.ToLower() == editedUser.ToLower())
                 {
                     // The row being edited always matches itself, so it is skipped.
                     if (i != e.RowIndex)
@@ -1460,18 +1460,18 @@ namespace GUI
             }
 
             // Threshold rules for ADPollingInterval vs ADServerMaxPollLength
-            int ADPollingIntervalMax = 0;
+            int ADPollingInterval = 0;
             int ADServerMaxPollLength = 0;
             string ADPollingText = ADServerPollingInterval.Text;
             string ADMaxPollText = MaxADPollLength.Text;
 
-            if (ADPollingText == "1 second") ADPollingIntervalMax = 1;
-            if (ADPollingText == "5 seconds") ADPollingIntervalMax = 5;
-            if (ADPollingText == "10 seconds") ADPollingIntervalMax = 10;
-            if (ADPollingText == "30 seconds") ADPollingIntervalMax = 30;
-            if (ADPollingText == "1 minute") ADPollingIntervalMax = 60;
-            if (ADPollingText == "5 minutes") ADPollingIntervalMax = 300;
-            if (ADPollingText == "10 minutes") ADPollingIntervalMax = 600;
+            if (ADPollingText == "1 second") ADPollingInterval = 1;
+            if (ADPollingText == "5 seconds") ADPollingInterval = 5;
+            if (ADPollingText == "10 seconds") ADPollingInterval = 10;
+            if (ADPollingText == "30 seconds") ADPollingInterval = 30;
+            if (ADPollingText == "1 minute") ADPollingInterval = 60;
+            if (ADPollingText == "5 minutes") ADPollingInterval = 300;
+            if (ADPollingText == "10 minutes") ADPollingInterval = 600;
 
             if (ADMaxPollText == "1 minute") ADServerMaxPollLength = 60;
             if (ADMaxPollText == "5 minutes") ADServerMaxPollLength = 300;
@@ -1486,7 +1486,7 @@ namespace GUI
             // of "10 minutes" (600) with a max poll length of "5 minutes" (300) is rejected. Text
             // that matches no case stays 0, so an unknown max length with any known interval is
             // also rejected.
-            if (ADServerMaxPollLength < ADPollingIntervalMax)
+            if (ADServerMaxPollLength < ADPollingInterval)
             {             
                 MessageBox.Show("Changes not saved. Select an Active Directory Server Max Poll \nLength greater than the Active Directory Server Polling Interval.");
                 return false;
