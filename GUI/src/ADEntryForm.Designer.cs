@@ -501,7 +501,7 @@ namespace GUI {
               }
               else
               {
-                  if (MessageBox.Show("Are you sure you want to abandon any unsaved changes?", "Confirm Delete", MessageBoxButtons.OKCancel).ToString() == "OK")
+                  if (MessageBox.Show("Are you sure you want to abandon any unsaved changes?", "Confirm Delete", MessageBoxButtons.OKCancel) == DialogResult.OK)
                   {
                       Close();
                   }
